@@ -1,0 +1,445 @@
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Reflection;
+using MelonLoader;
+using UnityEngine;
+
+namespace GangBeastsAI
+{
+    /// <summary>
+    /// One node of the reconstructed rig skeleton.
+    /// </summary>
+    public sealed class SkeletonNodeDef
+    {
+        public string Name;
+        public int ParentIndex;
+        public Vector3 LocalPosition;
+        public Quaternion LocalRotation;
+        public Vector3 LocalScale;
+    }
+
+    /// <summary>
+    /// Asset pack for the GangBeasts mod — skinned body/head meshes with their
+    /// skeleton and bind poses, blend-shape facial animation
+    /// (Angry/Happy/Shock/Blink/Squint/Nervous), cosmetic meshes and the SFX.
+    /// Single binary embedded resource.
+    /// </summary>
+    public static partial class GangBeastsAssets
+    {
+        /// <summary>
+        /// Must match the embedded resource's manifest name, which is the default namespace plus
+        /// the folder path plus the file name.
+        /// </summary>
+        public const string ResourceName = "GangBeastsAI.Resources.gangbeasts_pack.bin";
+
+        // ── Public artifacts ──
+        public static bool IsLoaded { get; private set; }
+        public static Mesh BodyMesh { get; private set; }
+        public static Mesh HeadMesh { get; private set; }
+        public static Mesh CapMesh { get; private set; }
+        public static Mesh GlassesMesh { get; private set; }
+        public static Mesh MustacheMesh { get; private set; }
+        public static Mesh StarMesh { get; private set; }
+
+        // Official named beast colors.
+        public static List<(string Name, Color Color)> OfficialColors { get; } = new List<(string, Color)>();
+
+        // Skeleton node index for each bone of the body mesh, in bind order.
+        public static int[] BodyBoneNodeIndices { get; private set; } = new int[0];
+
+        // entire rig skeleton — node index -> definition.
+        public static List<SkeletonNodeDef> SkeletonNodes { get; } = new List<SkeletonNodeDef>();
+
+        // blend shape indices on the head mesh
+        public static int BlendAngry { get; private set; } = -1;
+        public static int BlendHappy { get; private set; } = -1;
+        public static int BlendShock { get; private set; } = -1;
+        public static int BlendBlink { get; private set; } = -1;
+        public static int BlendSquint { get; private set; } = -1;
+        public static int BlendNervous { get; private set; } = -1;
+        // bone to parent the cosmetics under
+        public static int HeadBoneNodeIndex { get; private set; }
+        // ── Audio source: original game SFX ──
+        private static readonly Dictionary<string, AudioClip> _audioClips = new Dictionary<string, AudioClip>(System.StringComparer.OrdinalIgnoreCase);
+        private static AudioClip[] _punchHeavyClips = new AudioClip[0];
+        private static AudioClip[] _punchLightClips = new AudioClip[0];
+        private static AudioClip[] _swingClips = new AudioClip[0];
+        private static AudioClip[] _koClips = new AudioClip[0];
+        private static AudioClip[] _voAttackClips = new AudioClip[0];
+        private static AudioClip[] _voLaughClips = new AudioClip[0];
+        private static AudioClip[] _voHurtClips = new AudioClip[0];
+
+        // Index of the first blend shape whose name contains the given text (-1 if none).
+        private static int FindShapeIndex(Mesh mesh, string partialName)
+        {
+            if (mesh == null) return -1;
+            int count = mesh.blendShapeCount;
+            for (int i = 0; i < count; i++)
+            {
+                string shapeName = mesh.GetBlendShapeName(i);
+                if (!string.IsNullOrEmpty(shapeName) && shapeName.IndexOf(partialName, System.StringComparison.OrdinalIgnoreCase) >= 0) return i;
+            }
+            return -1;
+        }
+
+        // ── Official SFX Accessors ──
+        public static AudioClip GetRandomPunchClip(bool heavy) => PickRandom(heavy ? _punchHeavyClips : _punchLightClips);
+        public static AudioClip GetRandomSwingClip() => PickRandom(_swingClips);
+        public static AudioClip GetRandomKOClip() => PickRandom(_koClips);
+        
+        public static AudioClip GetRandomAttackVoice() => PickRandom(_voAttackClips);
+        public static AudioClip GetRandomLaughVoice() => PickRandom(_voLaughClips);
+        public static AudioClip GetRandomHurtVoice() => PickRandom(_voHurtClips);
+        
+        public static AudioClip GetNamedClip(string key)
+        {
+            if (_audioClips.TryGetValue(key, out AudioClip clip)) return clip;
+            return null;
+        }
+
+        private static AudioClip PickRandom(AudioClip[] arr)
+        {
+            // Returns null when a category has no clips, so callers must accept a null clip.
+            if (arr == null || arr.Length == 0) return null;
+            return arr[UnityEngine.Random.Range(0, arr.Length)];
+        }
+
+        // ══════════════════════ beast colors ══════════════════════
+        // Colors come from the official named palette; a random choice rolls
+        // among the loaded colors, with a saturated random hue as fallback.
+
+        private static readonly Dictionary<uint, Material> _sharedJellyMatCache = new Dictionary<uint, Material>();
+
+        public static Color ResolveBeastColor(BeastColorChoice choice, int gangOverride = -1)
+        {
+            // Gang overrides 0 and 1 force red and blue. Any other value falls through to the
+            // chosen color.
+            if (gangOverride == 0) return GetOfficialColor("RED", new Color(0.85f, 0.08f, 0.08f));
+            if (gangOverride == 1) return GetOfficialColor("BLUE", new Color(0.05f, 0.52f, 0.88f));
+            
+            if (choice == BeastColorChoice.Random)
+            {
+                // Use the loaded official colors directly
+                if (OfficialColors.Count > 0)
+                {
+                    return OfficialColors[UnityEngine.Random.Range(0, OfficialColors.Count)].Color;
+                }
+                return UnityEngine.Color.HSVToRGB(UnityEngine.Random.value, 0.82f, 0.92f);
+            }
+            
+            // The enum name, uppercased, is matched as a substring against palette names.
+            string key = choice.ToString().ToUpperInvariant();
+            return GetOfficialColor(key, new Color(0.85f, 0.15f, 0.15f));
+        }
+
+        /// <summary>
+        /// Returns the first palette entry whose name contains the key, in list order. If several
+        /// names share the text, the earlier entry wins.
+        /// </summary>
+        private static Color GetOfficialColor(string key, Color fallback)
+        {
+            foreach (var item in OfficialColors)
+            {
+                string name = item.Name;
+                Color col = item.Color;
+                if (name.IndexOf(key, System.StringComparison.OrdinalIgnoreCase) >= 0) return col;
+            }
+            return fallback;
+        }
+
+        private static Material _sharedEyeMat;
+        private static Material _sharedStarMat;
+        public static void GetSharedGlassesMaterials(out Material goldFrame, out Material darkLens)
+        {
+            // Cached materials are rebuilt when the managed reference is null or its native
+            // pointer is zero.
+            if (_sharedGoldFrameMat == null || _sharedGoldFrameMat.Pointer == System.IntPtr.Zero)
+                _sharedGoldFrameMat = GangBeastsAssets.CreateJellyMaterial(new Color(0.92f, 0.76f, 0.24f, 1f), 0.85f, 0.82f, null);
+            if (_sharedDarkLensMat == null || _sharedDarkLensMat.Pointer == System.IntPtr.Zero)
+                _sharedDarkLensMat = GangBeastsAssets.CreateJellyMaterial(new Color(0.06f, 0.07f, 0.1f, 1f), 0.92f, 0.35f, null);
+            goldFrame = _sharedGoldFrameMat; darkLens = _sharedDarkLensMat;
+        }
+
+        private static Material _sharedGoldFrameMat;
+        private static Material _sharedDarkLensMat;
+        private static Material _templateOpaqueMat;
+        private static Material[] _sharedHairMats;
+        public static Material GetRandomSharedHairMaterial()
+        {
+            // Only the first entry is checked. If it is gone, all four hair materials are
+            // recreated together.
+            if (_sharedHairMats == null || _sharedHairMats.Length == 0 || _sharedHairMats[0] == null || _sharedHairMats[0].Pointer == System.IntPtr.Zero)
+            {
+                _sharedHairMats = new Material[]
+                {
+                    CreateJellyMaterial(new Color(0.24f, 0.14f, 0.07f, 1f), 0.2f, 0.02f, null),
+                    CreateJellyMaterial(new Color(0.10f, 0.09f, 0.09f, 1f), 0.2f, 0.02f, null),
+                    CreateJellyMaterial(new Color(0.76f, 0.60f, 0.24f, 1f), 0.2f, 0.02f, null),
+                    CreateJellyMaterial(new Color(0.55f, 0.22f, 0.10f, 1f), 0.2f, 0.02f, null),
+                };
+            }
+            // The integer Random.Range excludes its upper bound, so every index from 0 to Length-1
+            // can be picked.
+            return _sharedHairMats[UnityEngine.Random.Range(0, _sharedHairMats.Length)];
+        }
+
+        // Strip every texture slot from a material so that a plain color tint
+        // shows without baked textures.
+        private static void ClearMaterialTextures(Material mat)
+        {
+            if (mat == null) return;
+            string[] texProps = { "_BaseMap", "_MainTex", "_BumpMap", "_MetallicGlossMap",
+                "_MetallicMap", "_SpecGlossMap", "_OcclusionMap", "_EmissionMap",
+                "_DetailAlbedoMap", "_DetailNormalMap" };
+            foreach (var tp in texProps)
+            {
+                // Only slots the shader declares are cleared. Other shaders keep their textures.
+                if (mat.HasProperty(tp)) mat.SetTexture(tp, null);
+            }
+        }
+
+        // Apply color, smoothness, metallic and emission to whichever of these properties the shader has.
+        public static void ApplySolidSurfaceProps(Material mat, Color color, float smoothness,
+                                                  float metallic, Color emission)
+        {
+            if (mat == null) return;
+            mat.color = color;
+            // Both the _BaseColor and _Color names are written so the tint applies to whichever
+            // naming the shader uses.
+            if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", color);
+            if (mat.HasProperty("_Color")) mat.SetColor("_Color", color);
+            if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", smoothness);
+            if (mat.HasProperty("_Glossiness")) mat.SetFloat("_Glossiness", smoothness);
+            if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", metallic);
+            // Flatten bump/occlusion so the surface reads as clean jelly.
+            if (mat.HasProperty("_BumpScale")) mat.SetFloat("_BumpScale", 0f);
+            if (mat.HasProperty("_OcclusionStrength")) mat.SetFloat("_OcclusionStrength", 0f);
+            if (mat.HasProperty("_EmissionColor"))
+            {
+                mat.SetColor("_EmissionColor", emission);
+                // The emission keyword is only ever enabled here, never disabled. A material
+                // reused with black emission keeps the keyword.
+                if (emission.maxColorComponent > 0.01f) mat.EnableKeyword("_EMISSION");
+            }
+        }
+
+        // ══════════════════════ pack reading stuff ══════════════════════
+
+        private sealed class RawMeshData
+        {
+            public string Name;
+            public int VertCount;
+            public Vector3[] Pos;
+            public Vector3[] Norm;
+            public Vector4[] Tan;
+            public Vector2[] UV;
+            public bool HasSkin;
+            public Matrix4x4[] BindPoses;
+            public BoneWeight[] Weights;
+            public List<int[]> SubMeshes = new List<int[]>();
+            public List<(string Name, float Weight, Vector3[] DV, Vector3[] DN)> BlendShapes =
+                new List<(string, float, Vector3[], Vector3[])>();
+        }
+
+        /// <summary>
+        /// Reads one mesh record. The field order must match the pack layout exactly: name, vertex
+        /// count, positions, normals, tangents, UVs, skin flag, optional bind poses and weights,
+        /// submeshes, then blend shapes.
+        /// </summary>
+        private static RawMeshData ReadRawMesh(BinaryReader br)
+        {
+            var m = new RawMeshData();
+            m.Name = br.ReadString();
+            m.VertCount = br.ReadInt32();
+            int n = m.VertCount;
+            m.Pos = new Vector3[n];
+            for (int i = 0; i < n; i++) m.Pos[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
+            m.Norm = new Vector3[n];
+            for (int i = 0; i < n; i++) m.Norm[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
+            m.Tan = new Vector4[n];
+            for (int i = 0; i < n; i++) m.Tan[i] = new Vector4(br.ReadSingle(), br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
+            m.UV = new Vector2[n];
+            for (int i = 0; i < n; i++) m.UV[i] = new Vector2(br.ReadSingle(), br.ReadSingle());
+
+            m.HasSkin = br.ReadBoolean();
+            if (m.HasSkin)
+            {
+                int nb = br.ReadInt32();
+                m.BindPoses = new Matrix4x4[nb];
+                for (int i = 0; i < nb; i++)
+                {
+                    var mm = new Matrix4x4();
+                    mm.m00 = br.ReadSingle(); mm.m01 = br.ReadSingle(); mm.m02 = br.ReadSingle(); mm.m03 = br.ReadSingle();
+                    mm.m10 = br.ReadSingle(); mm.m11 = br.ReadSingle(); mm.m12 = br.ReadSingle(); mm.m13 = br.ReadSingle();
+                    mm.m20 = br.ReadSingle(); mm.m21 = br.ReadSingle(); mm.m22 = br.ReadSingle(); mm.m23 = br.ReadSingle();
+                    mm.m30 = br.ReadSingle(); mm.m31 = br.ReadSingle(); mm.m32 = br.ReadSingle(); mm.m33 = br.ReadSingle();
+                    m.BindPoses[i] = mm;
+                }
+                m.Weights = new BoneWeight[n];
+                for (int i = 0; i < n; i++)
+                {
+                    float w0 = br.ReadSingle(), w1 = br.ReadSingle(), w2 = br.ReadSingle(), w3 = br.ReadSingle();
+                    // Bone indices are stored as 16-bit values.
+                    int b0 = br.ReadUInt16(), b1 = br.ReadUInt16(), b2 = br.ReadUInt16(), b3 = br.ReadUInt16();
+                    float sum = w0 + w1 + w2 + w3;
+                    // Weights are renormalized to sum to 1, so 0.2, 0.2, 0, 0 becomes 0.5, 0.5, 0,
+                    // 0. A near-zero sum puts full weight on the first slot's bone.
+                    if (sum > 0.0001f) { float inv = 1f / sum; w0 *= inv; w1 *= inv; w2 *= inv; w3 *= inv; }
+                    else w0 = 1f;
+                    m.Weights[i] = new BoneWeight
+                    {
+                        weight0 = w0, weight1 = w1, weight2 = w2, weight3 = w3,
+                        boneIndex0 = b0, boneIndex1 = b1, boneIndex2 = b2, boneIndex3 = b3
+                    };
+                }
+            }
+
+            int nsub = br.ReadInt32();
+            for (int s = 0; s < nsub; s++)
+            {
+                int ntri = br.ReadInt32();
+                int[] tris = new int[ntri];
+                // Triangle indices are 16-bit, so at most 65,536 vertices can be addressed.
+                for (int i = 0; i < ntri; i++) tris[i] = br.ReadUInt16();
+                m.SubMeshes.Add(tris);
+            }
+
+            int nbs = br.ReadInt32();
+            for (int s = 0; s < nbs; s++)
+            {
+                string sn = br.ReadString();
+                float sw = br.ReadSingle();
+                int nd = br.ReadInt32();
+                // Blend deltas are sparse. Vertices not listed keep a zero delta, and indices at
+                // or beyond the vertex count are dropped.
+                var DV = new Vector3[n];
+                var DN = new Vector3[n];
+                for (int i = 0; i < nd; i++)
+                {
+                    int vi = br.ReadUInt16();
+                    var ddv = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
+                    var ddn = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
+                    if (vi >= 0 && vi < n) { DV[vi] = ddv; DN[vi] = ddn; }
+                }
+                m.BlendShapes.Add((sn, sw, DV, DN));
+            }
+            return m;
+        }
+
+        // ══════════════════════ building the unity meshes ══════════════════════
+
+        private static Mesh BuildUnityMesh(RawMeshData raw, bool includeSkin, bool includeShapes, bool freeCpuCopy)
+        {
+            var mesh = new Mesh();
+            mesh.name = "GB_" + raw.Name;
+            int n = raw.VertCount;
+            var verts = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+            var norms = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+            var tans = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector4>(n);
+            var uvs = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector2>(n);
+            for (int i = 0; i < n; i++)
+            {
+                verts[i] = raw.Pos[i];
+                norms[i] = raw.Norm[i];
+                tans[i] = raw.Tan[i];
+                uvs[i] = raw.UV[i];
+            }
+            mesh.vertices = verts;
+            mesh.normals = norms;
+            mesh.tangents = tans;
+            mesh.uv = uvs;
+
+            // Skinning is applied only when bind poses exist. Weights are then expected for all n
+            // vertices.
+            if (includeSkin && raw.HasSkin && raw.BindPoses != null && raw.BindPoses.Length > 0)
+            {
+                var bp = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Matrix4x4>(raw.BindPoses.Length);
+                for (int i = 0; i < raw.BindPoses.Length; i++) bp[i] = raw.BindPoses[i];
+                mesh.bindposes = bp;
+                var bw = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<BoneWeight>(n);
+                for (int i = 0; i < n; i++) bw[i] = raw.Weights[i];
+                mesh.boneWeights = bw;
+            }
+
+            // The submesh count must be set before SetTriangles. Per-submesh bound calculation is
+            // skipped because bounds are recalculated once below.
+            mesh.subMeshCount = raw.SubMeshes.Count;
+            for (int s = 0; s < raw.SubMeshes.Count; s++)
+            {
+                int[] tris = raw.SubMeshes[s];
+                var arr = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(tris.Length);
+                for (int i = 0; i < tris.Length; i++) arr[i] = tris[i];
+                mesh.SetTriangles(arr, s, false);
+            }
+
+            if (includeShapes && raw.BlendShapes.Count > 0)
+            {
+                // Tangent deltas are always zero, so one zero array is shared by every frame.
+                var zeroDN = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+                foreach (var bs in raw.BlendShapes)
+                {
+                    var dv = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+                    var dn = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+                    for (int i = 0; i < n; i++)
+                    {
+                        dv[i] = bs.DV[i];
+                        dn[i] = bs.DN[i];
+                    }
+                    // A frame that Unity rejects is skipped silently. Its name then can't be
+                    // found, and the matching Blend index stays -1.
+                    try { mesh.AddBlendShapeFrame(bs.Name, bs.Weight, dv, dn, zeroDN); }
+                    catch { }
+                }
+            }
+
+            mesh.RecalculateBounds();
+            // Frees the CPU-side copy, which makes the mesh non-readable. Vertex data can no
+            // longer be read or edited from script afterwards.
+            if (freeCpuCopy) mesh.UploadMeshData(true);
+            // Keeps the mesh alive through Resources.UnloadUnusedAssets even when nothing
+            // references it.
+            mesh.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            return mesh;
+        }
+
+        /// <summary>
+        /// Flat five-point star. Vertices 0 and 1 are the top and bottom apexes at ±0.016, and
+        /// vertices 2–11 form the rim. There are 10 rim segments with 2 triangles each, giving 20
+        /// triangles and 60 indices.
+        /// </summary>
+        private static Mesh BuildStarMesh()
+        {
+            var mesh = new Mesh();
+            mesh.name = "GB_KOStar";
+            var vs = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(12);
+            vs[0] = new Vector3(0f, 0.016f, 0f);
+            vs[1] = new Vector3(0f, -0.016f, 0f);
+            for (int i = 0; i < 10; i++)
+            {
+                // The angle steps by PI/5 (36°). Even steps sit on the outer 0.055 radius and odd
+                // steps on the inner 0.024, giving five points.
+                float ang = i * Mathf.PI / 5f;
+                float r = (i % 2 == 0) ? 0.055f : 0.024f;
+                vs[2 + i] = new Vector3(Mathf.Cos(ang) * r, 0f, Mathf.Sin(ang) * r);
+            }
+            var tris = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(60);
+            int k = 0;
+            for (int i = 0; i < 10; i++)
+            {
+                int a = 2 + i, b = 2 + (i + 1) % 10;
+                tris[k++] = 0; tris[k++] = b; tris[k++] = a;
+                // The bottom fan uses the reverse winding from the top fan, so each face points
+                // away from its apex.
+                tris[k++] = 1; tris[k++] = a; tris[k++] = b;
+            }
+            mesh.vertices = vs;
+            mesh.triangles = tris;
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            mesh.UploadMeshData(true);
+            mesh.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            return mesh;
+        }
+    }
+}

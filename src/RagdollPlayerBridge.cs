@@ -1,0 +1,299 @@
+using System;
+using System.Reflection;
+using UnityEngine;
+using Il2CppSLZ.Marrow;
+using BoneLib;
+using MelonLoader;
+
+namespace GangBeastsAI
+{
+    /// <summary>
+    /// Knocks the player down into a limp ragdoll and stands them back up.
+    ///
+    /// If the RagdollPlayer mod DLL is present, its own RagdollRig/UnragdollRig are used.
+    /// If not, the PhysicsRig is shut down and ragdolled directly, and recovery turns the rig back on
+    /// and reseats the feet/knee to the pelvis.
+    ///
+    /// A short post-wake grace window follows every recovery.
+    /// </summary>
+    public static class RagdollPlayerBridge
+    {
+        private const float PostWakeInvincibleDuration = 2.0f;
+
+        private static bool _searched = false;
+        private static bool _hasRagdollPlayerMod = false;
+        private static Action<RigManager> _extRagdollRig;
+        private static Action<RigManager> _extUnragdollRig;
+
+        private static bool _ragdolledByBeast = false;
+        private static bool _wasRagdolledLastFrame = false;
+        private static float _autoStandUpTimer = 0f;
+        /// <summary>
+        /// The -10 start values keep timestamp comparisons false at startup, because Time.time
+        /// begins at 0.
+        /// </summary>
+        private static float _lastRagdollTime = -10f;
+        private static float _postWakeGraceUntil = -10f;
+        private static float _lastPunchHitTime = -10f;
+
+        private static float _playerKnockoutDamage = 0f;
+
+        public static bool HasExternalRagdollPlayer
+        {
+            get { EnsureInitialized(); return _hasRagdollPlayerMod; }
+        }
+
+        /// <summary>True briefly after waking.</summary>
+        public static bool IsInPostWakeGrace => Time.time < _postWakeGraceUntil;
+
+        /// <summary>
+        /// The probe runs once. _searched is set before the scan so a throwing assembly cannot
+        /// cause a rescan on every call. An assembly loaded after the first call is never found.
+        /// </summary>
+        public static void EnsureInitialized()
+        {
+            if (_searched) return;
+            _searched = true;
+            try
+            {
+                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    string asmName = asm.GetName().Name ?? "";
+                    // The name filter limits the GetType lookup to assemblies whose name contains
+                    // "Ragdoll".
+                    if (asmName.Contains("Ragdoll", StringComparison.OrdinalIgnoreCase))
+                    {
+                        Type modType = asm.GetType("RagdollPlayer.RagdollPlayerMod", false);
+                        if (modType != null)
+                        {
+                            // Both methods must be static and take exactly one RigManager. If
+                            // either one is missing, the built-in handler is used.
+                            MethodInfo ragMethod = modType.GetMethod("RagdollRig", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { typeof(RigManager) }, null);
+                            MethodInfo unrag     = modType.GetMethod("UnragdollRig", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { typeof(RigManager) }, null);
+                            if (ragMethod != null && unrag != null)
+                            {
+                                _extRagdollRig = (Action<RigManager>)Delegate.CreateDelegate(typeof(Action<RigManager>), ragMethod);
+                                _extUnragdollRig = (Action<RigManager>)Delegate.CreateDelegate(typeof(Action<RigManager>), unrag);
+                                _hasRagdollPlayerMod = true;
+                                MelonLogger.Msg("[GangBeastsAI] Hooked into Quillon's RagdollPlayer mod API natively!");
+                                break;
+                            }
+                        }
+                    }
+                }
+                if (!_hasRagdollPlayerMod)
+                    MelonLogger.Msg("[GangBeastsAI] RagdollPlayer mod not detected; using built-in RagdollPlayer-compatible PhysicsRig ragdoll handler.");
+            }
+            catch (Exception ex)
+            {
+                MelonLogger.Warning($"[GangBeastsAI] Error probing RagdollPlayer assembly: {ex.Message}");
+            }
+        }
+
+        public static bool IsPlayerRagdolled(PhysicsRig physRig)
+        {
+            // A non-null wrapper whose native pointer is zero has lost its native object and
+            // counts as not ragdolled.
+            if (physRig == null || physRig.Pointer == IntPtr.Zero || physRig.torso == null)
+                return false;
+            // A shut-down torso marks a full ragdoll. Disabled ball locomotion alone marks the
+            // arm-control-only style, which leaves the torso running.
+            return physRig.torso.shutdown || !physRig.ballLocoEnabled;
+        }
+
+        // True while ragdolled or within the post-wake grace window.
+        public static bool IsPlayerUnconsciousOrRecovering()
+        {
+            PhysicsRig physRig = Player.PhysicsRig;
+            if (physRig == null || physRig.Pointer == IntPtr.Zero)
+                return false;
+
+            if (IsPlayerRagdolled(physRig))
+                return true;
+
+            // Keep it true in the first moments after waking.
+            return Time.time < _postWakeGraceUntil;
+        }
+
+        // ================= PUNCH HAPTICS =================
+        /// <summary>One-shot haptic buzz on the controller whose hand landed the punch.
+        /// handSide: 0=left, 1=right, 2=both. Knockouts get a stronger, longer buzz.</summary>
+        public static void TriggerPunchLandedHaptics(int handSide, float intensity01, bool knockedOut)
+        {
+            try
+            {
+                // Gentle for clean hits, noticeably heavier on a real KO.
+                float amp  = knockedOut ? 0.95f : Mathf.Clamp(intensity01, 0.28f, 0.8f);
+                float freq = knockedOut ? 0.24f : 0.11f;
+                float durMs  = knockedOut ? 175f : 135f;
+                // Any handSide other than 0 or 1 buzzes both controllers.
+                if (handSide == 0)
+                    Player.LeftController?.HapticAction(0f, freq, durMs, amp);
+                else if (handSide == 1)
+                    Player.RightController?.HapticAction(0f, freq, durMs, amp);
+                else
+                {
+                    // Both controllers run at 70% strength, so a knockout gives 0.95 × 0.7 = 0.665
+                    // on each.
+                    Player.LeftController?.HapticAction(0f, freq, durMs, amp * 0.7f);
+                    Player.RightController?.HapticAction(0f, freq, durMs, amp * 0.7f);
+                }
+            }
+            catch { }
+        }
+
+        // ================= IL2CPP SAFE PHYSICS INJECTION =================
+        // Adds a velocity change, clamped to a maximum speed.
+        private static void AddClampedVelocity(Rigidbody rb, Vector3 deltaVel, float maxSpeed)
+        {
+            if (rb == null || rb.Pointer == IntPtr.Zero || rb.isKinematic) return;
+            if (float.IsNaN(deltaVel.x) || float.IsNaN(deltaVel.y) || float.IsNaN(deltaVel.z)) return;
+            Vector3 newVel = rb.velocity + deltaVel;
+            if (newVel.sqrMagnitude > (maxSpeed * maxSpeed))
+                newVel = newVel.normalized * maxSpeed;
+            rb.velocity = newVel;
+        }
+
+        public static void RagdollPlayerRig(RigManager rig)
+        {
+            EnsureInitialized();
+            if (rig == null || rig.Pointer == IntPtr.Zero || rig.physicsRig == null) return;
+
+            FallbackRagdollStyle fallbackStyle = ModPreferences.FallbackStyle.Value;
+
+            // The external mod is used only with the UseRagdollPlayerPref style. If it throws,
+            // execution falls through to the built-in ragdoll.
+            if (_hasRagdollPlayerMod && fallbackStyle == FallbackRagdollStyle.UseRagdollPlayerPref)
+            {
+                try { _extRagdollRig(rig); return; }
+                catch (Exception ex) { MelonLogger.Warning($"[GangBeastsAI] RagdollPlayer.RagdollRig threw, using built-in fallback: {ex.Message}"); }
+            }
+
+            // The rig is only shut down when the arms should go limp too.
+            var physRig = rig.physicsRig;
+            // Arm-control-only skips ShutdownRig, so IsPlayerRagdolled detects this state only
+            // through the ball locomotion being disabled.
+            bool armControlOnly = (fallbackStyle == FallbackRagdollStyle.ArmControlOnly);
+            if (!armControlOnly)
+                physRig.ShutdownRig();
+
+            physRig.RagdollRig();
+
+            // Arm-control-only: the legs and ball locomotion go limp while the arms stay active.
+            if (armControlOnly)
+            {
+                physRig.DisableBallLoco();
+                physRig.PhysicalLegs();
+                physRig.legLf?.ShutdownLimb();
+                physRig.legRt?.ShutdownLimb();
+            }
+        }
+
+        public static void UnragdollPlayerRig(RigManager rig)
+        {
+            EnsureInitialized();
+            _ragdolledByBeast = false;
+            _wasRagdolledLastFrame = false;
+            _autoStandUpTimer = 0f;
+            _playerKnockoutDamage = 0f;
+            // State is cleared and the grace window starts before the rig check, so grace begins
+            // even when there is no valid rig.
+            _postWakeGraceUntil = Time.time + PostWakeInvincibleDuration;
+
+            if (rig == null || rig.Pointer == IntPtr.Zero || rig.physicsRig == null) return;
+
+            if (_hasRagdollPlayerMod && ModPreferences.FallbackStyle.Value == FallbackRagdollStyle.UseRagdollPlayerPref)
+            {
+                try { _extUnragdollRig(rig); return; }
+                catch (Exception ex) { MelonLogger.Warning($"[GangBeastsAI] RagdollPlayer.UnragdollRig threw, using built-in fallback: {ex.Message}"); }
+            }
+
+            var physRig = rig.physicsRig;
+            // Only the transform references are taken here. The pelvis pose is read after the rig
+            // is restored.
+            Transform feetT = physRig.feet != null ? physRig.feet.transform : null;
+            Transform kneeT = physRig.knee != null ? physRig.knee.transform : null;
+            Transform pelvisT = physRig.m_pelvis;
+
+            physRig.TurnOnRig();
+            physRig.UnRagdollRig();
+
+            // Snap the knee and feet to the restored pelvis position/rotation.
+            if (pelvisT != null)
+            {
+                Vector3 finalPos = pelvisT.position;
+                Quaternion finalRot = pelvisT.rotation;
+                if (kneeT != null)
+                    kneeT.SetPositionAndRotation(finalPos, finalRot);
+                if (feetT != null)
+                    feetT.SetPositionAndRotation(finalPos, finalRot);
+            }
+        }
+
+        // ================= GLOBAL UPDATE & CONTROLLER STAND-UP =================
+        public static void OnUpdate()
+        {
+            RigManager rig = Player.RigManager;
+            PhysicsRig physRig = Player.PhysicsRig;
+
+            // With no live player rig, the tracking state is cleared so a stale knockdown does not
+            // carry over once a rig exists again.
+            if (rig == null || rig.Pointer == IntPtr.Zero || physRig == null || physRig.Pointer == IntPtr.Zero)
+            {
+                _ragdolledByBeast = false;
+                _wasRagdolledLastFrame = false;
+                _autoStandUpTimer = 0f;
+                return;
+            }
+
+            bool currentlyRagdolled = IsPlayerRagdolled(physRig);
+
+            // Detect wake-up
+            if (_wasRagdolledLastFrame && !currentlyRagdolled)
+            {
+                _ragdolledByBeast = false;
+                _autoStandUpTimer = 0f;
+                _playerKnockoutDamage = 0f;
+                _postWakeGraceUntil = Time.time + PostWakeInvincibleDuration;
+            }
+            _wasRagdolledLastFrame = currentlyRagdolled;
+
+            // Stand-up handling runs only while the player is ragdolled and the knockdown is
+            // flagged as beast-caused.
+            if (!_ragdolledByBeast || !currentlyRagdolled)
+                return;
+
+            // Without the RagdollPlayer mod, clicking the right thumbstick stands the player up.
+            if (!_hasRagdollPlayerMod)
+            {
+                try
+                {
+                    // The thumbstick stand-up exists only on the built-in path.
+                    if (Player.RightController != null && Player.RightController.GetThumbStickDown()) { UnragdollPlayerRig(rig); return; }
+                }
+                catch { }
+            }
+
+
+            float delaySec = ModPreferences.AutoStandUpSeconds.Value;
+            // Values at or below 0.05 seconds turn the auto stand-up timer off.
+            if (delaySec > 0.05f)
+            {
+                _autoStandUpTimer -= Time.deltaTime;
+                if (_autoStandUpTimer <= 0f)
+                    UnragdollPlayerRig(rig);
+            }
+        }
+
+        public static void ResetState()
+        {
+            // Unlike UnragdollPlayerRig, this ends any active grace window instead of starting
+            // one.
+            _ragdolledByBeast = false;
+            _wasRagdolledLastFrame = false;
+            _autoStandUpTimer = 0f;
+            _playerKnockoutDamage = 0f;
+            _postWakeGraceUntil = -10.0f;
+        }
+    }
+}
