@@ -149,7 +149,7 @@ public static partial class GangBeastBuilder
     private static bool ShouldCreateVRGripForLimb(string nodeName, in LimbPhysicsSpec spec, BeastGripCoverage coverage)
     {
         if (!spec.AddVRGrip) return false;
-        if (coverage == BeastGripCoverage.Full) return true;
+        if (coverage == BeastGripCoverage.FullBody16Limbs) return true;
 
         bool essential = spec.Role == BeastLimbRole.Head || spec.Role == BeastLimbRole.LeftHand || spec.Role == BeastLimbRole.RightHand
                       || string.Equals(nodeName, "actor_chest_collider", StringComparison.Ordinal);

@@ -74,7 +74,7 @@ namespace GangBeastsAI
                 EvaluateGroundContact(collision, now);
             }
 
-            _brain.HandleLimbCollision(this, collision, resumeOnLanding: true);
+            _brain.HandleLimbCollision(this, collision, isEnter: true);
         }
 
         private void OnCollisionStay(Collision collision)
@@ -90,7 +90,7 @@ namespace GangBeastsAI
                 EvaluateGroundContact(collision, now);
             }
             if (!_brain.NeedsStayCollisionCheck(_role)) return;
-            _brain.HandleLimbCollision(this, collision, resumeOnLanding: false);
+            _brain.HandleLimbCollision(this, collision, isEnter: false);
         }
 
         [HideFromIl2Cpp]

@@ -8,6 +8,9 @@ using UnityEngine;
 using BoneLib.Notifications;
 using Il2CppSLZ.Marrow.Combat;
 
+[assembly: MelonInfo(typeof(GangBeastsAI.GangBeastsMod), GangBeastsAI.GangBeastsMod.ModName, GangBeastsAI.GangBeastsMod.ModVersion, GangBeastsAI.GangBeastsMod.ModAuthor)]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace GangBeastsAI
 {
     /// <summary>
@@ -163,8 +166,8 @@ namespace GangBeastsAI
                 for (int i = 0; i < 4; i++)
                     GangBeastBuilder.SpawnInFrontOfPlayer(
                         colorOverride: BeastColorChoice.Random,
-                        distanceMeters: 2.8f,
-                        angleDeg: (i - 1.5f) * 34.0f
+                        distanceAhead: 2.8f,
+                        angleOffsetDeg: (i - 1.5f) * 34.0f
                     );
             });
             _mainPage.CreateFunction("Spawn FFA Chaos (6x Royale!)", orange, () =>
@@ -173,27 +176,27 @@ namespace GangBeastsAI
                 // point, all set to free-for-all.
                 for (int i = 0; i < 6; i++)
                     GangBeastBuilder.SpawnInFrontOfPlayer(
-                        forcedArchetype: BeastArchetype.RandomMix,
+                        archetypeOverride: BeastArchetype.RandomMix,
                         colorOverride: BeastColorChoice.Random,
                         costumeOverride: BeastCostumeChoice.Random,
-                        forcedTeamMode: BeastTeamMode.FreeForAll,
-                        distanceMeters: 3.2f,
-                        angleDeg: i * 60.0f
+                        teamOverride: BeastTeamMode.FreeForAll,
+                        distanceAhead: 3.2f,
+                        angleOffsetDeg: i * 60.0f
                     );
                 WavesMinigame.SendToast("FREE-FOR-ALL!", "6 Gang Beasts spawned — everyone for themselves!", NotificationType.Warning, 2.5f);
             });
             _mainPage.CreateFunction("Spawn Giant Boss Titan!", red, () =>
             {
-                GangBeastBuilder.SpawnInFrontOfPlayer(forcedArchetype: BeastArchetype.BossTitan, colorOverride: BeastColorChoice.Red, costumeOverride: BeastCostumeChoice.FullTrucker, distanceMeters: 3.4f);
+                GangBeastBuilder.SpawnInFrontOfPlayer(archetypeOverride: BeastArchetype.BossTitan, colorOverride: BeastColorChoice.Red, costumeOverride: BeastCostumeChoice.FullTrucker, distanceAhead: 3.4f);
             });
             _mainPage.CreateFunction("Spawn Friendly Bodyguard", blue, () =>
             {
                 GangBeastBuilder.SpawnInFrontOfPlayer(
-                    forcedArchetype: BeastArchetype.BigBrute,
+                    archetypeOverride: BeastArchetype.BigBrute,
                     colorOverride: BeastColorChoice.Blue,
                     costumeOverride: BeastCostumeChoice.AviatorShades,
-                    forcedTeamMode: BeastTeamMode.BodyguardAlly,
-                    distanceMeters: 2.1f
+                    teamOverride: BeastTeamMode.BodyguardAlly,
+                    distanceAhead: 2.1f
                 );
                 WavesMinigame.SendToast("Bodyguard Spawned!", "This Brute fights enemy Beasts & BONELAB NPCs for you!", NotificationType.Success, 2.5f);
             });
