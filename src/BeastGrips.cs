@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Interaction;
-using Il2CppSLZ.Marrow.Utilities;
 using MelonLoader;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
@@ -73,6 +72,63 @@ namespace GangBeastsAI
         /// </summary>
         public static int CountPlayerHandsHolding(GangBeastBrain beast, out bool holdingUpperOrTorso) =>
             CountPlayerHandsHolding(beast, out holdingUpperOrTorso, out _);
+
+        /// <summary>
+        /// As above, and also whether a thigh, leg or foot grip is among them. Lingering passes
+        /// do not count. Example: left hand on the head, right on a foot gives 2, true, true.
+        /// </summary>
+        public static int CountPlayerHandsHolding(GangBeastBrain beast, out bool holdingUpperOrTorso, out bool holdingLegOrFoot)
+        {
+            holdingUpperOrTorso = false;
+            holdingLegOrFoot = false;
+            if (!_anyActiveHold || beast == null || beast.Pointer == IntPtr.Zero) return 0;
+            int count = 0;
+            for (int i = 0; i < _passes.Length; i++)
+            {
+                HandCollisionPass pass = _passes[i];
+                if (pass.ReleaseEndTime >= 0f || pass.HeldBeast == null || pass.HeldBeast.Pointer != beast.Pointer)
+                    continue;
+                count++;
+                if (beast.IsTorsoOrHeadBody(pass.HeldLimbBody)) holdingUpperOrTorso = true;
+                if (beast.IsLegOrFootBody(pass.HeldLimbBody)) holdingLegOrFoot = true;
+            }
+            return count;
+        }
+
+        private static void SetCollisionIgnore(HandCollisionPass pass, bool ignore)
+        {
+            for (int h = 0; h < pass.HandSolids.Count; h++)
+            {
+                Collider handCol = pass.HandSolids[h];
+                if (handCol == null) continue;
+                for (int b = 0; b < pass.BeastSolids.Count; b++)
+                {
+                    Collider beastCol = pass.BeastSolids[b];
+                    if (beastCol != null)
+                        Physics.IgnoreCollision(handCol, beastCol, ignore);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Finds a loaded HandPose by name. Each name is searched once: a hit is cached, a miss
+        /// remembered.
+        /// </summary>
+        private static HandPose ResolveHandPose(string poseName)
+        {
+            if (_poseCache.TryGetValue(poseName, out HandPose cached) && cached != null) return cached;
+            if (_missingPoses.Contains(poseName)) return null;
+            foreach (HandPose pose in Resources.FindObjectsOfTypeAll<HandPose>())
+            {
+                if (pose != null && string.Equals(pose.name, poseName, StringComparison.OrdinalIgnoreCase))
+                {
+                    _poseCache[poseName] = pose;
+                    return pose;
+                }
+            }
+            _missingPoses.Add(poseName);
+            return null;
+        }
 
         private static void EndPass(HandCollisionPass pass)
         {
@@ -336,6 +392,84 @@ namespace GangBeastsAI
                     (_passes[1].ReleaseEndTime < 0f && _passes[1].HeldBeast != null);
             }
             catch { }
+        }
+
+        private static void TrackHand(Hand hand, HandCollisionPass pass, HandCollisionPass otherPass, int side)
+        {
+            float now = Time.time;
+
+            // A destroyed beast or limb ends the pass at once, held or lingering.
+            if (pass.HeldBeast != null || pass.HeldLimbBody != null)
+            {
+                if (pass.HeldBeast == null || pass.HeldBeast.Pointer == IntPtr.Zero ||
+                    pass.HeldLimbBody == null || pass.HeldLimbBody.Pointer == IntPtr.Zero)
+                    EndPass(pass);
+            }
+
+            GameObject held = (hand != null && hand.Pointer != IntPtr.Zero) ? hand.m_CurrentAttachedGO : null;
+            IntPtr heldPtr = held != null ? held.Pointer : IntPtr.Zero;
+
+            if (heldPtr != IntPtr.Zero)
+            {
+                // The same hold goes on (a beast grip, or anything else that was checked once).
+                if (heldPtr == pass.HeldGripPtr && pass.ReleaseEndTime < 0f) return;
+
+                // A new hold: a lingering pass ends first.
+                if (pass.HeldLimbBody != null) EndPass(pass);
+                pass.HeldGripPtr = heldPtr;
+                if (held.name != GripObjectName || held.transform.parent == null) return;
+                Rigidbody limbRb = held.transform.parent.GetComponent<Rigidbody>();
+                if (limbRb == null) return;
+
+                // The limb's beast is cached by the limb's pointer; an entry whose beast was
+                // destroyed is dropped and looked up again.
+                IntPtr limbPtr = limbRb.Pointer;
+                if (!_limbRbToBeast.TryGetValue(limbPtr, out GangBeastBrain beast) || beast == null || beast.Pointer == IntPtr.Zero)
+                {
+                    _limbRbToBeast.Remove(limbPtr);
+                    if (!GangBeastBrain.TryGetBeastByRigidbody(limbRb, out beast) || beast == null) return;
+                    _limbRbToBeast[limbPtr] = beast;
+                }
+
+                pass.HeldLimbBody = limbRb;
+                pass.HeldBeast = beast;
+                pass.ReleaseEndTime = -1f;
+                pass.HandSolids.Clear();
+                foreach (Collider col in hand.GetComponentsInChildren<Collider>())
+                    if (col != null && !col.isTrigger) pass.HandSolids.Add(col);
+                pass.BeastSolids.Clear();
+                pass.BeastSolids.AddRange(beast.SolidColliders);
+                SetCollisionIgnore(pass, true);
+                beast.OnGrabbedByPlayerVRHand(limbRb);
+                return;
+            }
+
+            pass.HeldGripPtr = IntPtr.Zero;
+            if (pass.HeldLimbBody == null) return;
+
+            if (pass.ReleaseEndTime < 0f)
+            {
+                // The hand let go: collisions stay ignored for 0.25 s so the beast can leave the
+                // hand. The beast hears of it (a fast release is a throw) unless the other hand
+                // still holds it (read from that hand itself, as both may let go in one frame).
+                pass.ReleaseEndTime = now + ReleasePassLingerSeconds;
+                Hand otherHand = side == 0 ? BoneLib.Player.RightHand : BoneLib.Player.LeftHand;
+                GameObject otherHeld = otherHand != null ? otherHand.m_CurrentAttachedGO : null;
+                bool otherStillHolds = otherPass.ReleaseEndTime < 0f && otherPass.HeldBeast == pass.HeldBeast &&
+                                       otherHeld != null && otherHeld.Pointer == otherPass.HeldGripPtr;
+                if (!otherStillHolds)
+                {
+                    Rigidbody handRb = hand != null && hand.Pointer != IntPtr.Zero ? hand.GetComponent<Rigidbody>() : null;
+                    pass.HeldBeast.OnReleasedByPlayerVRHand(handRb != null ? handRb.velocity : Vector3.zero);
+                }
+                return;
+            }
+
+            // The linger ends, unless the other hand still holds the same beast: then this hand's
+            // collisions with it stay ignored until that hand lets go too.
+            if (now >= pass.ReleaseEndTime &&
+                !(otherPass.ReleaseEndTime < 0f && otherPass.HeldBeast != null && otherPass.HeldBeast == pass.HeldBeast))
+                EndPass(pass);
         }
     }
 }

@@ -459,6 +459,123 @@ public sealed partial class FemurControl
         return false;
     }
 
+    private void DirectionCheck(float fdt, in FemurEvaluatedAIProfile profile)
+    {
+        Vector3 hips = _actor.HipsPosition;
+        Vector3 desired = Vector3.zero;
+        Vector3 facing = Vector3.zero;
+        bool sitting = false;
+
+        if (Lift && _targeting.HasThrowPoint)
+        {
+            // Carrying: walk the load to the nearest ledge and face out over it for the toss.
+            // Within 0.5 m of the point (0.25 = 0.5²) the beast stops and waits for the lift
+            // timer.
+            Vector3 toLedge = _targeting.NearestThrowPoint - hips;
+            toLedge.y = 0f;
+            facing = _targeting.ThrowOutwardDir;
+            if (toLedge.sqrMagnitude > 0.25f) desired = toLedge.normalized;
+        }
+        else if (_targeting.HasTarget)
+        {
+            _isWandering = false;
+            _idleSitTimer = 0f;
+            Vector3 toTarget = _targeting.LastKnownTargetPos - hips;
+            toTarget.y = 0f;
+            float dist = toTarget.magnitude;
+            Vector3 toDir = dist > 0.01f ? toTarget / dist : _actor.ForwardFlat;
+            facing = toDir;
+
+            if (_targeting.IsTargetUnconscious)
+            {
+                // A downed target is walked up to and stood over from 1.0 × Scale, inside the
+                // 1.35 × Scale grab reach.
+                if (dist > 1.0f * _actor.Scale) desired = toDir;
+            }
+            else if (dist > profile.PunchFollowDistance)
+            {
+                desired = toDir;
+            }
+            else
+            {
+                // Inside the follow distance the beast circles the target by _strafeSign,
+                // swapping sides every 1.2–2.8 s.
+                _strafeSwapTimer -= fdt;
+                if (_strafeSwapTimer <= 0f)
+                {
+                    _strafeSign = -_strafeSign;
+                    _strafeSwapTimer = Random.Range(1.2f, 2.8f);
+                }
+                Vector3 side = new Vector3(toDir.z, 0f, -toDir.x) * _strafeSign;
+                // The approach weight reaches zero at 0.9 × Scale and backs off inside it.
+                // Example at Scale 1: at 2.0 m the mix is 1.0 in and 0.6 sideways, about 31° off
+                // the line; at 0.9 m it is sideways only.
+                float approach = Mathf.Clamp(dist - 0.9f * _actor.Scale, -0.5f, 1f);
+                desired = toDir * approach + side * 0.6f;
+            }
+        }
+        else if (_cheerDurationTimer <= 0f)
+        {
+            // No target: wander between goals near the home anchor. _idleSitTimer counts the
+            // quiet time; once it passes 12 s, the next pause is a long sit.
+            _idleSitTimer += fdt;
+            _wanderDecisionTimer -= fdt;
+            Vector3 toGoal = _wanderGoalPos - hips;
+            toGoal.y = 0f;
+
+            // A walk ends within 0.6 m of its goal (0.36 = 0.6²) or when its time runs out, e.g.
+            // against a wall. A pause lasts 1.5–4 s, a sit 8–14 s.
+            if (_isWandering && (toGoal.sqrMagnitude < 0.36f || _wanderDecisionTimer <= 0f))
+            {
+                _isWandering = false;
+                _wanderDecisionTimer = _idleSitTimer >= 12f ? Random.Range(8f, 14f) : Random.Range(1.5f, 4f);
+            }
+            else if (!_isWandering && _wanderDecisionTimer <= 0f)
+            {
+                // Getting up from a sit restarts the quiet time.
+                if (_idleSitTimer >= 12f) _idleSitTimer = 0f;
+                // The next goal lies 1.5–4 m from the home anchor, with 3–6 s to reach it, so a
+                // beast never strays far from where it was spawned.
+                float angle = Random.Range(0f, 2f * Mathf.PI);
+                float radius = Random.Range(1.5f, 4f);
+                _wanderGoalPos = _homeAnchorPos + new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
+                _isWandering = true;
+                _wanderDecisionTimer = Random.Range(3f, 6f);
+                toGoal = _wanderGoalPos - hips;
+                toGoal.y = 0f;
+            }
+
+            if (_isWandering && toGoal.sqrMagnitude > 0.0001f) desired = toGoal.normalized;
+            sitting = !_isWandering && _idleSitTimer >= 12f;
+        }
+
+        // Neighbours push apart even a standing beast, so beasts bunched together spread out.
+        desired += ComputeNeighborSeparation(hips);
+        desired.y = 0f;
+
+        // 0.05 is the moving threshold GroundCheck also reads, a length of about 0.22.
+        if (desired.sqrMagnitude > 0.05f)
+        {
+            RawDirection = desired.normalized;
+            Direction = GetSteeredDirectionCached(hips, RawDirection, Run);
+        }
+        else
+        {
+            // Standing, the beast faces its target or ledge, otherwise where its chest points.
+            RawDirection = Vector3.zero;
+            Direction = facing.sqrMagnitude > 0.01f ? facing : _actor.ForwardFlat;
+        }
+
+        // On the ground the state follows the motion. Jump, Fall and Climb are left to their own
+        // checks.
+        FemurActorState state = _actor.State;
+        if (OnGround && state != FemurActorState.Jump && state != FemurActorState.Fall && state != FemurActorState.Climb)
+        {
+            _actor.SetActorState(RawDirection.sqrMagnitude > 0.05f ? FemurActorState.Run
+                : (sitting ? FemurActorState.Idle : FemurActorState.Stand));
+        }
+    }
+
     private void RunCheck(float fdt, in FemurEvaluatedAIProfile profile)
     {
         if (!_targeting.HasTarget)

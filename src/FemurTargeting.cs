@@ -6,7 +6,6 @@ using Il2CppInterop.Runtime.InteropTypes;
 using MelonLoader;
 using UnityEngine;
 using Il2CppSLZ.Marrow.AI;
-using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.PuppetMasta;
 using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow;
@@ -225,6 +224,163 @@ namespace GangBeastsAI
                     return true;
             }
             return false;
+        }
+
+        private void FindActorsAndTargets(bool keepCurrentWhileFollowing)
+        {
+            // A punch follow-through keeps a target that TickUpdate has just validated, so the
+            // swing is not turned toward a new foe halfway.
+            if (keepCurrentWhileFollowing && HasTarget && TryGetTargetAimData(out _, out _, out _, out _))
+                return;
+
+            float now = Time.time;
+            Vector3 myPos = _owner.HipsPosition;
+            Vector3 myEye = _owner.HeadPosition;
+            Vector3 myFwd = _owner.ForwardFlat;
+
+            // FOV mode sees 12 m inside a 125° cone but only 3 m behind; full arena sees 30 m all
+            // round. cos(62.5°) ≈ 0.46, so a target 60° off the nose is in view.
+            bool fullArena = ModPreferences.TargetingStyle.Value == TargetingStyleMode.FullArenaAwareness;
+            float maxFwd = fullArena ? 30f : 12f;
+            float maxRear = fullArena ? 30f : 3f;
+            float cosHalfFov = Mathf.Cos(DefaultFovDegrees * 0.5f * Mathf.Deg2Rad);
+            // Targets from 2.5 below to 3 above the hips, in units of scale (EvaluateCandidate).
+            const float minRelY = -2.5f;
+            const float maxRelY = 3f;
+            // Downed actors are only worth a visit to grab them, and rank behind any standing foe.
+            // Example: a downed beast 3 m away in FOV mode scores 0.25 + 0.5 = 0.75.
+            bool grabDowned = ModPreferences.AllowBeastGrabbing.Value;
+            const float downedPenalty = 0.5f;
+
+            FemurTargetKind bestKind = FemurTargetKind.None;
+            GangBeastBrain bestBeast = null;
+            AIBrain bestNpc = null;
+            bool bestDown = false;
+            float bestScore = float.MaxValue;
+
+            // 1. The player, never for a beast of gang 1 (the player's side).
+            if (_owner.GangId != 1 && now >= _leavePlayerAloneUntil &&
+                TryReadPlayerRigPositions(out Vector3 pChest, out Vector3 pHead, out _))
+            {
+                bool playerDown = RagdollPlayerBridge.IsPlayerUnconsciousOrRecovering();
+                bool provoked = now < _provokedByPlayerUntil;
+                if (!(playerDown && ModPreferences.IgnoreRagdolledPlayer.Value) &&
+                    EvaluateCandidate(myPos, myEye, myFwd, pChest, pHead, maxFwd, maxRear, minRelY, maxRelY, cosHalfFov, fullArena || provoked, out float s))
+                {
+                    // A player who hit this beast wins over everything else while it is angry.
+                    bestScore = provoked ? -1f : s;
+                    bestKind = FemurTargetKind.Player;
+                    bestDown = playerDown;
+                }
+            }
+
+            // 2. Rival beasts; the last attacker counts as a rival while its provocation runs.
+            var beasts = GangBeastBrain.ActiveBeasts;
+            for (int i = 0; i < beasts.Count; i++)
+            {
+                GangBeastBrain b = beasts[i];
+                if (b == null || b == _owner || b.IsDead) continue;
+                bool provokedByThis = b == _lastAttackerBeast && now < _provokedByBeastUntil;
+                if (!IsRivalBeast(b, provokedByThis)) continue;
+                bool down = b.IsUnconscious;
+                if (down && !grabDowned) continue;
+                if (!EvaluateCandidate(myPos, myEye, myFwd, b.ChestPosition, b.HeadPosition, maxFwd, maxRear, minRelY, maxRelY, cosHalfFov, fullArena, out float s))
+                    continue;
+                if (down) s += downedPenalty;
+                if (s < bestScore)
+                {
+                    bestScore = s;
+                    bestKind = FemurTargetKind.Beast;
+                    bestBeast = b;
+                    bestDown = down;
+                }
+            }
+
+            // 3. Game NPCs, re-listed at most every 3 s since FindObjectsOfType walks the scene.
+            if (ModPreferences.FightBonelabNPCs.Value)
+            {
+                if (now >= _nextNpcCacheTime)
+                {
+                    _nextNpcCacheTime = now + 3f;
+                    _cachedNpcs.Clear();
+                    try
+                    {
+                        foreach (AIBrain found in UnityEngine.Object.FindObjectsOfType<AIBrain>())
+                            if (found != null) _cachedNpcs.Add(found);
+                    }
+                    catch { }
+                }
+
+                for (int i = 0; i < _cachedNpcs.Count; i++)
+                {
+                    AIBrain npc = _cachedNpcs[i];
+                    if (npc == null || ((Il2CppObjectBase)npc).Pointer == System.IntPtr.Zero || npc.isDead) continue;
+                    bool down = IsBonelabNpcDowned(npc);
+                    if (down && !grabDowned) continue;
+                    // The chest is taken 0.95 above the NPC's root, as in TryGetTargetAimData.
+                    Vector3 npcChest = npc.transform.position + Vector3.up * 0.95f;
+                    if (!EvaluateCandidate(myPos, myEye, myFwd, npcChest, npcChest + Vector3.up * 0.28f, maxFwd, maxRear, minRelY, maxRelY, cosHalfFov, fullArena, out float s))
+                        continue;
+                    if (down) s += downedPenalty;
+                    if (s < bestScore)
+                    {
+                        bestScore = s;
+                        bestKind = FemurTargetKind.BonelabNpc;
+                        bestBeast = null;
+                        bestNpc = npc;
+                        bestDown = down;
+                    }
+                }
+            }
+
+            ClearTarget();
+            if (bestKind == FemurTargetKind.None) return;
+            CurrentKind = bestKind;
+            TargetBeast = bestBeast;
+            TargetNpc = bestNpc;
+            IsTargetUnconscious = bestDown;
+            // Refreshes LastKnownTargetPos from the chosen target's chest.
+            TryGetTargetAimData(out _, out _, out _, out _);
+        }
+
+        private bool AnyUnconsciousActorNearby(float radius)
+        {
+            Vector3 hips = _owner.HipsPosition;
+            float rSq = radius * radius;
+            var beasts = GangBeastBrain.ActiveBeasts;
+            for (int i = 0; i < beasts.Count; i++)
+            {
+                GangBeastBrain b = beasts[i];
+                if (b != null && b != _owner && b.IsUnconscious && (b.HipsPosition - hips).sqrMagnitude <= rSq)
+                    return true;
+            }
+            // The NPC list is only filled while NPC fighting is on.
+            for (int i = 0; i < _cachedNpcs.Count; i++)
+            {
+                AIBrain npc = _cachedNpcs[i];
+                if (npc == null || ((Il2CppObjectBase)npc).Pointer == System.IntPtr.Zero) continue;
+                if (IsBonelabNpcDowned(npc) && (npc.transform.position - hips).sqrMagnitude <= rSq)
+                    return true;
+            }
+            return false;
+        }
+
+        private bool TryReadPlayerRigPositions(out Vector3 chest, out Vector3 head, out Vector3 velocity)
+        {
+            chest = Vector3.zero;
+            head = Vector3.zero;
+            velocity = Vector3.zero;
+            PhysicsRig rig = Player.PhysicsRig;
+            if (rig == null || rig.Pointer == System.IntPtr.Zero) return false;
+            Transform headT = Player.Head != null ? Player.Head : rig.m_head;
+            Rigidbody pelvis = rig.torso != null ? rig.torso.rbPelvis : null;
+            if (headT == null || pelvis == null) return false;
+            head = headT.position;
+            // The chest is halfway from pelvis to head. Example: pelvis at 1.0 m and head at
+            // 1.6 m give a chest at 1.3 m.
+            chest = Vector3.Lerp(pelvis.position, head, 0.5f);
+            velocity = pelvis.velocity;
+            return true;
         }
 
         private bool IsRivalBeast(GangBeastBrain other, bool provokedByThis)

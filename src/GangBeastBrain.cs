@@ -235,6 +235,176 @@ namespace GangBeastsAI
         private float _lastBeastStrikeHitTime = -10f;
         private float _lastSelfImpactDamageTime = -10f;
 
+        /// <summary>
+        /// Called once by GangBeastBuilder.SpawnBeast after the body is built: caches the parts
+        /// (named as the builder's part keys), creates the AI, registers the beast in the
+        /// registry and lookups, and applies its profile, thresholds and inertia tensors.
+        /// </summary>
+        [HideFromIl2Cpp]
+        public void BindBeast(Transform root, Dictionary<string, Rigidbody> partBodies, List<MarrowBody> marrowBodies,
+            List<Collider> solidColliders, List<GangBeastLimbSensor> sensors, List<InteractableHost> hosts, List<ImpactProperties> impacts,
+            SkinnedMeshRenderer bodySmr, SkinnedMeshRenderer headSmr, AudioSource audioSource, Transform koStarsRoot, List<Transform> koStars,
+            BeastArchetype archetype, int gangId, float scale, float massScale, bool isWaveEnemy)
+        {
+            Rigidbody Part(string name) => partBodies.TryGetValue(name, out var rb) ? rb : null;
+            Transform T(Rigidbody rb) => rb != null ? rb.transform : null;
+
+            _rootTransform = root;
+            _archetype = archetype;
+            _gangId = gangId;
+            _scale = scale;
+            _massScale = massScale;
+            _isWaveEnemy = isWaveEnemy;
+
+            _hipsRb = Part("actor_hips_collider"); _crotchRb = Part("actor_crotch_collider");
+            _waistRb = Part("actor_waist_collider"); _stomachRb = Part("actor_stomach_collider");
+            _chestRb = Part("actor_chest_collider"); _headRb = Part("actor_head_collider");
+            _leftArmRb = Part("actor_leftArm_collider"); _leftForearmRb = Part("actor_leftForarm_collider"); _leftHandRb = Part("actor_leftHand_collider");
+            _rightArmRb = Part("actor_rightArm_collider"); _rightForearmRb = Part("actor_rightForarm_collider"); _rightHandRb = Part("actor_rightHand_collider");
+            _leftThighRb = Part("actor_leftThigh_collider"); _leftLegRb = Part("actor_leftLeg_collider"); _leftFootRb = Part("actor_leftFoot_helper");
+            _rightThighRb = Part("actor_rightThigh_collider"); _rightLegRb = Part("actor_rightLeg_collider"); _rightFootRb = Part("actor_rightFoot_helper");
+            _springRb = Part("actor_spring_helper"); _ballRb = Part("actor_ball_collider");
+
+            _hipsT = T(_hipsRb); _waistT = T(_waistRb); _chestT = T(_chestRb); _headT = T(_headRb);
+            _leftArmT = T(_leftArmRb); _leftForearmT = T(_leftForearmRb);
+            _rightArmT = T(_rightArmRb); _rightForearmT = T(_rightForearmRb);
+            _leftThighT = T(_leftThighRb); _leftLegT = T(_leftLegRb);
+            _rightThighT = T(_rightThighRb); _rightLegT = T(_rightLegRb);
+
+            _allRigidbodies.AddRange(partBodies.Values);
+            _marrowBodies.AddRange(marrowBodies);
+            _solidColliders.AddRange(solidColliders);
+            _sensors.AddRange(sensors);
+            _hosts.AddRange(hosts);
+            _bodySmr = bodySmr;
+            _headSmr = headSmr;
+            _audioSource = audioSource;
+            _koStarsRoot = koStarsRoot;
+            _koStars.AddRange(koStars);
+
+            _targeting = new FemurTargeting(this);
+            _control = new FemurControl(this, _targeting);
+            // Torque grows with the mass scale so heavier bodies turn as fast as a Normal one:
+            // a BigBrute (mass scale 2.0) gets twice the aligning torque, a Tiny (0.45) under half.
+            _movement = new FemurMovement(this, _control, _targeting, _massScale);
+
+            // Beasts alternate the skipped half-rate ticks: parity 0, 1, 0, 1 in spawn order.
+            _tickParity = _parityCounter++ & 1;
+
+            _activeBeasts.Add(this);
+            for (int i = 0; i < _allRigidbodies.Count; i++) _rbLookup[_allRigidbodies[i].Pointer] = this;
+            for (int i = 0; i < impacts.Count; i++)
+            {
+                _impactLookup[impacts[i].Pointer] = this;
+                _registeredImpactPtrs.Add(impacts[i].Pointer);
+            }
+
+            SyncProfileAndThresholds();
+            ApplyGangBeastsInertiaTensors();
+            SnapshotBodyStates();
+        }
+
+        // Engine message: left visible to Il2Cpp like Update and OnEnable, so the engine calls it.
+        private void OnDestroy()
+        {
+            // Matched by reference: the parts may already be destroyed, with zero pointers.
+            _activeBeasts.RemoveAll(b => object.ReferenceEquals(b, this));
+            var stale = new List<IntPtr>();
+            foreach (var kv in _rbLookup) if (object.ReferenceEquals(kv.Value, this)) stale.Add(kv.Key);
+            for (int i = 0; i < stale.Count; i++) _rbLookup.Remove(stale[i]);
+            for (int i = 0; i < _registeredImpactPtrs.Count; i++)
+            {
+                if (_impactLookup.TryGetValue(_registeredImpactPtrs[i], out var owner) && object.ReferenceEquals(owner, this))
+                    _impactLookup.Remove(_registeredImpactPtrs[i]);
+            }
+            _registeredImpactPtrs.Clear();
+        }
+
+        [HideFromIl2Cpp]
+        public static bool TryGetBeastByRigidbody(Rigidbody rb, out GangBeastBrain brain)
+        {
+            brain = null;
+            if (rb == null) return false;
+            // A destroyed beast still in the table reads as null and is not returned.
+            return _rbLookup.TryGetValue(rb.Pointer, out brain) && brain != null;
+        }
+
+        [HideFromIl2Cpp]
+        public static bool TryGetBeastByImpact(ImpactProperties impact, out GangBeastBrain brain)
+        {
+            brain = null;
+            if (impact == null) return false;
+            return _impactLookup.TryGetValue(impact.Pointer, out brain) && brain != null;
+        }
+
+        [HideFromIl2Cpp]
+        public static void ClearAllBeasts()
+        {
+            // Destroys a copy of the list, since each OnDestroy removes its beast from it. The
+            // tables are emptied at once too, for engines that destroy at the end of the frame.
+            var beasts = _activeBeasts.ToArray();
+            for (int i = 0; i < beasts.Length; i++)
+            {
+                if (beasts[i] != null && beasts[i].gameObject != null) Destroy(beasts[i].gameObject);
+            }
+            _activeBeasts.Clear();
+            _rbLookup.Clear();
+            _impactLookup.Clear();
+        }
+
+        [HideFromIl2Cpp]
+        public static void KnockOutAllBeasts()
+        {
+            // Each living, conscious beast goes down for its profile's start time, e.g. 5 s for
+            // a Normal beast and 3 s for a Tiny one.
+            for (int i = 0; i < _activeBeasts.Count; i++)
+            {
+                var b = _activeBeasts[i];
+                if (b == null || b.IsDead || b.IsUnconscious) continue;
+                b.EnterUnconscious(b._profile.MaxUnconsciousStartTime);
+            }
+        }
+
+        [HideFromIl2Cpp]
+        public static void ApplyLiveSettingsToActiveBeasts()
+        {
+            GangBeastBuilder.GetSolverBudget(ModPreferences.PhysicsQuality.Value, out int solverIter, out int velIter);
+            SkinQuality skin = GangBeastBuilder.GetSkinQuality(ModPreferences.VisualQuality.Value);
+            var shadows = ModPreferences.EnableShadows.Value ? UnityEngine.Rendering.ShadowCastingMode.On : UnityEngine.Rendering.ShadowCastingMode.Off;
+            for (int i = 0; i < _activeBeasts.Count; i++)
+            {
+                var b = _activeBeasts[i];
+                if (b == null) continue;
+                b.SyncProfileAndThresholds();
+                for (int j = 0; j < b._allRigidbodies.Count; j++)
+                {
+                    var rb = b._allRigidbodies[j];
+                    if (rb == null) continue;
+                    rb.solverIterations = solverIter;
+                    rb.solverVelocityIterations = velIter;
+                }
+                foreach (var smr in new[] { b._bodySmr, b._headSmr })
+                {
+                    if (smr == null) continue;
+                    smr.quality = skin;
+                    smr.shadowCastingMode = shadows;
+                }
+                if (!ModPreferences.EnableFacialBlendShapes.Value) b.ZeroAllFaceBlendShapes();
+            }
+        }
+
+        [HideFromIl2Cpp]
+        private void SyncProfileAndThresholds()
+        {
+            _profile = FemurEvaluatedAIProfile.Evaluate(_archetype, ModPreferences.Difficulty.Value);
+            // 40 at resistance 1.0; resistance 1.5 gives 60. AddFemurDamage's per-hit cap then
+            // sets how many punches that takes.
+            _knockoutThreshold = 40f * ModPreferences.KnockoutResistance.Value;
+            // Read by the face, footstep and tick-rate LODs; e.g. a player 5 m away gives 25.
+            var head = BoneLib.Player.Head;
+            if (head != null && _hipsT != null) _distToPlayerSq = (head.position - _hipsT.position).sqrMagnitude;
+        }
+
         private void OnEnable()
         {
             // Re-apply inertia tensors when the object is enabled again
@@ -1128,6 +1298,103 @@ namespace GangBeastsAI
         private bool _rightGrabIsWorldLedge;
         private float _grabHoldStaminaTimer;
         private bool _triggeredBudBudThisGrab;
+
+        /// <summary>
+        /// A hand holds while its joint lives; the engine destroys a joint past its 7500 break
+        /// force, and a destroyed joint reads as null here.
+        /// </summary>
+        [HideFromIl2Cpp] public bool HasLeftGrabJoint => _leftGrabJoint != null && _leftGrabJoint.Pointer != IntPtr.Zero;
+        [HideFromIl2Cpp] public bool HasRightGrabJoint => _rightGrabJoint != null && _rightGrabJoint.Pointer != IntPtr.Zero;
+
+        [HideFromIl2Cpp]
+        public void ReleaseHandGrabs(Vector3 toss)
+        {
+            if (_leftGrabJoint != null) Destroy(_leftGrabJoint);
+            if (_rightGrabJoint != null) Destroy(_rightGrabJoint);
+
+            // A non-zero toss flings each held body 7 m/s along it, capped at 12, so a body held
+            // in both hands gets 14 cut to 12. Example: the carry toss (0, 0.41, 0.91) gives
+            // (0, 2.9, 6.4) m/s.
+            if (toss != Vector3.zero)
+            {
+                ApplyClampedImpulse(_leftGrabTargetRb, toss * 7f, 12f);
+                ApplyClampedImpulse(_rightGrabTargetRb, toss * 7f, 12f);
+            }
+
+            _leftGrabJoint = null;
+            _rightGrabJoint = null;
+            _leftGrabTargetRb = null;
+            _rightGrabTargetRb = null;
+        }
+
+        /// <summary>
+        /// The last player hand let go of this beast. A release at 2.5 m/s or more is a throw:
+        /// the light airborne drag goes on, the 0.35 s launch grace keeps a foot still on the
+        /// ground at release from ending it, and the beast stays handled for 3 s of flight
+        /// (against the 1.65 s after a plain drop).
+        /// </summary>
+        [HideFromIl2Cpp]
+        public void OnReleasedByPlayerVRHand(Vector3 handVelocity)
+        {
+            if (handVelocity.sqrMagnitude < 2.5f * 2.5f) return;
+            float now = Time.time;
+            _throwLaunchGraceUntil = now + 0.35f;
+            _playerHandledUntil = Mathf.Max(_playerHandledUntil, now + 3.0f);
+            SetThrownAirborneDrag(true);
+        }
+
+        /// <summary>
+        /// A punch, headbutt or kick of this beast landed. Damage is hitSpeed × 2.2 (6..30) ×
+        /// PunchDamageModifier, × 1.35 for a headbutt and × 1.2 for a kick; example: a normal
+        /// beast's 6 m/s punch at NormalWaves deals 13.2 and a headbutt 17.8. Each kind of victim
+        /// (player, other targets) counts at most one hit per 0.3 s, so a fist held against it
+        /// through stay contacts does not hit every frame.
+        /// </summary>
+        [HideFromIl2Cpp]
+        private void ProcessOffensiveStrikeHit(GangBeastLimbSensor sensor, Transform otherTrans, Rigidbody otherRb, ContactPoint contact, float hitSpeed, bool isHeadbutting, bool isKicking)
+        {
+            float now = _cachedNow;
+            float kindMod = isHeadbutting ? 1.35f : (isKicking ? 1.2f : 1.0f);
+            float damage = Mathf.Clamp(hitSpeed * 2.2f, 6f, 30f) * _profile.PunchDamageModifier * kindMod;
+            // The push runs into what was hit (the contact normal points back at this beast):
+            // hitSpeed × 0.5 × PunchForceModifier, 1..12 m/s. Example: 6 m/s gives 3 m/s for a
+            // normal beast and the 12 m/s cap for a BigBrute (6.5).
+            Vector3 dir = contact.normal.sqrMagnitude > 0.01f ? -contact.normal.normalized : ForwardFlat;
+            float pushSpeed = Mathf.Clamp(hitSpeed * 0.5f * _profile.PunchForceModifier, 1f, 12f);
+
+            if (RagdollPlayerBridge.IsTransformPartOfPlayer(otherTrans, out _, out RigManager playerRig))
+            {
+                // Gang 1 fights on the player's side.
+                if (_gangId == 1 || now - _lastPlayerStrikeHitTime < 0.3f) return;
+                _lastPlayerStrikeHitTime = now;
+                RagdollPlayerBridge.OnBeastStrikeHitPlayer(playerRig, dir, damage, pushSpeed);
+            }
+            else if (otherRb != null && TryGetBeastByRigidbody(otherRb, out GangBeastBrain otherBeast))
+            {
+                // Only a rival is hurt: another gang, a negative (gangless) gang, or a same-gang
+                // beast this one targets, which it does only once provoked.
+                if (otherBeast == null || otherBeast == this) return;
+                bool rival = _gangId < 0 || otherBeast.GangId < 0 || _gangId != otherBeast.GangId ||
+                             (_targeting != null && _targeting.TargetBeast == otherBeast);
+                if (!rival || now - _lastBeastStrikeHitTime < 0.3f) return;
+                _lastBeastStrikeHitTime = now;
+                otherBeast.AddFemurDamage(damage, this, false);
+                ApplyClampedImpulse(otherRb, dir * pushSpeed + Vector3.up * 0.8f, 14f);
+            }
+            else
+            {
+                // A game NPC or breakable takes a blunt attack through its ImpactProperties; a
+                // loose prop is pushed. Static scenery without either counts as no hit.
+                var impact = otherTrans.GetComponentInParent<ImpactProperties>();
+                bool looseProp = otherRb != null && !otherRb.isKinematic;
+                if ((impact == null && !looseProp) || now - _lastBeastStrikeHitTime < 0.3f) return;
+                _lastBeastStrikeHitTime = now;
+                if (impact != null) SendBluntMarrowAttack(impact, sensor.SolidCollider, contact.point, dir, damage);
+                if (looseProp) ApplyClampedImpulse(otherRb, dir * pushSpeed, 12f);
+            }
+
+            PlayClip(GangBeastsAssets.GetRandomSwingClip(), 0.75f, UnityEngine.Random.Range(0.90f, 1.15f));
+        }
 
         [HideFromIl2Cpp]
         private static void ApplyClampedImpulse(Rigidbody rb, Vector3 deltaVel, float maxSpeed)

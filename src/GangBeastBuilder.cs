@@ -7,8 +7,6 @@ using UnityEngine;
 using BoneLib.BoneMenu;
 using BoneLib;
 using Il2CppSLZ.Marrow.Data;
-using Il2CppSLZ.Marrow.Warehouse;
-using Il2CppSLZ.Marrow.Utilities;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
@@ -64,6 +62,256 @@ public static partial class GangBeastBuilder
         Quaternion spawnRot = Quaternion.LookRotation(toward, Vector3.up);
 
         return SpawnBeast(spawnPos, spawnRot, archetypeOverride, colorOverride, costumeOverride, teamOverride, explicitGangId, isWaveEnemy);
+    }
+
+    /// <summary>
+    /// Builds one beast at the given pose from the pack's skeleton and returns its brain, or null
+    /// when the roster is full or the pack has no skeleton. Null arguments fall back to the
+    /// preferences; explicitGangId -99 means "no explicit gang".
+    /// </summary>
+    public static GangBeastBrain SpawnBeast(Vector3 position, Quaternion rotation, BeastArchetype? archetypeOverride, BeastColorChoice? colorOverride, BeastCostumeChoice? costumeOverride, BeastTeamMode? teamOverride, int explicitGangId, bool isWaveEnemy)
+    {
+        if (GangBeastBrain.ActiveBeasts.Count >= ModPreferences.MaxActiveBeasts.Value)
+        {
+            MelonLogger.Warning($"[GangBeastsAI] Spawn refused: {GangBeastBrain.ActiveBeasts.Count} beasts are active (max {ModPreferences.MaxActiveBeasts.Value}).");
+            return null;
+        }
+        var nodes = GangBeastsAssets.SkeletonNodes;
+        if (nodes.Count == 0)
+        {
+            MelonLogger.Warning("[GangBeastsAI] Spawn refused: the asset pack has no skeleton.");
+            return null;
+        }
+
+        BeastArchetype archetype = archetypeOverride ?? ModPreferences.SpawnArchetype.Value;
+        // RandomMix draws among the first three archetypes: Normal, Tiny and BigBrute.
+        if (archetype == BeastArchetype.RandomMix) archetype = (BeastArchetype)UnityEngine.Random.Range(0, 3);
+        BeastColorChoice colorChoice = colorOverride ?? ModPreferences.SpawnColor.Value;
+        BeastCostumeChoice costume = costumeOverride ?? ModPreferences.SpawnCostume.Value;
+        // 1..7 are ClassicJelly through FullTrucker; 0 is Random itself.
+        if (costume == BeastCostumeChoice.Random) costume = (BeastCostumeChoice)UnityEngine.Random.Range(1, 8);
+        BeastTeamMode team = teamOverride ?? ModPreferences.TeamMode.Value;
+        // Brawl puts everyone in gang 0, free-for-all in gang -1 (a rival to all), bodyguard in
+        // gang 1, the player's side.
+        int gangId = explicitGangId != -99 ? explicitGangId
+            : team == BeastTeamMode.FreeForAll ? -1 : team == BeastTeamMode.BodyguardAlly ? 1 : 0;
+        // Only an explicit gang forces the colour (0 red, 1 blue); -1 leaves the choice alone.
+        Color color = GangBeastsAssets.ResolveBeastColor(colorChoice, explicitGangId != -99 ? explicitGangId : -1);
+
+        // Size and mass per archetype. Mass grows slower than volume so the same joint springs
+        // and torques can still carry the bigger bodies: a BigBrute is 1.35x as tall and 2x as
+        // heavy, a hips part 10 x 0.48 x 2 = 9.6 kg instead of 4.8 kg.
+        float scale, massScale;
+        switch (archetype)
+        {
+            case BeastArchetype.Tiny: scale = 0.6f; massScale = 0.45f; break;
+            case BeastArchetype.BigBrute: scale = 1.35f; massScale = 2.0f; break;
+            case BeastArchetype.BossTitan: scale = 2.2f; massScale = 4.5f; break;
+            default: scale = 1f; massScale = 1f; break;
+        }
+
+        _spawnCounter++;
+        var rootGo = new GameObject($"GangBeast_{_spawnCounter}");
+        Transform root = rootGo.transform;
+        root.SetPositionAndRotation(position, rotation);
+        // The colliders keep the spec's local sizes; the root's scale sizes the whole body, its
+        // joints and its meshes together.
+        root.localScale = Vector3.one * scale;
+
+        // The skeleton's root node is the beast root itself; every other node hangs under its
+        // parent node. The physics nodes are the root's direct children (pack layout).
+        var nodeTs = new Transform[nodes.Count];
+        for (int i = 0; i < nodes.Count; i++)
+        {
+            var def = nodes[i];
+            if (def.ParentIndex < 0) { nodeTs[i] = root; continue; }
+            var nodeT = new GameObject(def.Name).transform;
+            nodeT.SetParent(nodeTs[def.ParentIndex], false);
+            nodeT.localPosition = def.LocalPosition;
+            nodeT.localRotation = def.LocalRotation;
+            nodeT.localScale = def.LocalScale;
+            nodeTs[i] = nodeT;
+        }
+
+        var brain = rootGo.AddComponent<GangBeastBrain>();
+        var entity = rootGo.AddComponent<MarrowEntity>();
+        EnsurePhysicMaterials();
+        GetSolverBudget(ModPreferences.PhysicsQuality.Value, out int solverIter, out int velIter);
+        BeastGripCoverage coverage = ModPreferences.GripCoverage.Value;
+
+        var partBodies = new Dictionary<string, Rigidbody>(StringComparer.Ordinal);
+        var colMap = new Dictionary<string, Collider>(StringComparer.Ordinal);
+        var solidColliders = new List<Collider>(22);
+        var marrowBodies = new List<MarrowBody>(22);
+        var sensors = new List<GangBeastLimbSensor>(22);
+        var hosts = new List<InteractableHost>(22);
+        var impacts = new List<ImpactProperties>(22);
+        var hostEntries = new List<ValueTuple<InteractableHost, Transform>>(16);
+
+        // First pass: a body and a collider on every part, so the joints below always find their
+        // connected body.
+        foreach (var kv in _specs)
+        {
+            Transform partT = FindChildByName(root, kv.Key);
+            if (partT == null) continue;
+            var spec = kv.Value;
+            bool isBall = spec.Role == BeastLimbRole.LocomotionBall;
+
+            var rb = partT.gameObject.AddComponent<Rigidbody>();
+            // Example: the 10-unit hips of a Normal beast weigh 10 x 0.48 = 4.8 kg.
+            rb.mass = spec.GbMass * BaseMassToBonelabRatio * massScale;
+            // The same drags that SetThrownAirborneDrag restores after a throw.
+            rb.drag = isBall ? 0.80f : 1.60f;
+            rb.solverIterations = solverIter;
+            rb.solverVelocityIterations = velIter;
+
+            Collider col;
+            if (spec.ColliderKind == 1)
+            {
+                var sc = partT.gameObject.AddComponent<SphereCollider>();
+                sc.center = spec.Center;
+                sc.radius = spec.Radius;
+                col = sc;
+            }
+            else
+            {
+                var cc = partT.gameObject.AddComponent<CapsuleCollider>();
+                cc.center = spec.Center;
+                cc.radius = spec.Radius;
+                cc.height = spec.Height;
+                cc.direction = spec.Direction;
+                col = cc;
+            }
+            col.sharedMaterial = isBall ? _ballPhysMat : _bodyPhysMat;
+
+            partBodies[kv.Key] = rb;
+            colMap[kv.Key] = col;
+            solidColliders.Add(col);
+        }
+
+        foreach (var kv in _specs)
+        {
+            if (!partBodies.TryGetValue(kv.Key, out var rb)) continue;
+            var spec = kv.Value;
+            var partGo = rb.gameObject;
+
+            if (spec.ConnectedTo != null && partBodies.TryGetValue(spec.ConnectedTo, out var parentRb))
+            {
+                var cj = partGo.AddComponent<ConfigurableJoint>();
+                cj.connectedBody = parentRb;
+                // Parts stay pinned to their parent; only the spring helper slides along Y.
+                cj.xMotion = ConfigurableJointMotion.Locked;
+                cj.yMotion = spec.SpringYLinear ? ConfigurableJointMotion.Limited : ConfigurableJointMotion.Locked;
+                cj.zMotion = ConfigurableJointMotion.Locked;
+                cj.angularXMotion = spec.AxMot;
+                cj.angularYMotion = spec.AyMot;
+                cj.angularZMotion = spec.AzMot;
+                cj.lowAngularXLimit = new SoftJointLimit { limit = spec.LowX };
+                cj.highAngularXLimit = new SoftJointLimit { limit = spec.HighX };
+                cj.angularYLimit = new SoftJointLimit { limit = spec.LimY };
+                cj.angularZLimit = new SoftJointLimit { limit = spec.LimZ };
+                // The passive spring pulls a limb back toward its rest pose; the AI's torques
+                // work against it.
+                var passive = new JointDrive { positionSpring = spec.PassiveSpring, positionDamper = spec.PassiveDamper, maximumForce = float.MaxValue };
+                cj.angularXDrive = passive;
+                cj.angularYZDrive = passive;
+                if (spec.SpringYLinear)
+                {
+                    // The suspension between crotch and ball: up to 8 cm of travel on a linear Y
+                    // spring. Example: 2500 N/m holds the Normal helper's own 4.8 kg (47 N) with
+                    // 19 mm of sag.
+                    cj.linearLimit = new SoftJointLimit { limit = 0.08f };
+                    cj.yDrive = new JointDrive { positionSpring = 2500f * massScale, positionDamper = 120f * massScale, maximumForce = float.MaxValue };
+                }
+            }
+
+            var marrowBody = partGo.AddComponent<MarrowBody>();
+            marrowBody._rigidbody = rb;
+            var host = partGo.AddComponent<InteractableHost>();
+            var impact = partGo.AddComponent<ImpactProperties>();
+            marrowBodies.Add(marrowBody);
+            hosts.Add(host);
+            impacts.Add(impact);
+
+            var sensor = partGo.AddComponent<GangBeastLimbSensor>();
+            // Feet, lower legs and the ball carry the body, so they count as lower support.
+            bool lowerSupport = spec.Role == BeastLimbRole.LeftFoot || spec.Role == BeastLimbRole.RightFoot || spec.Role == BeastLimbRole.LocomotionBall
+                || kv.Key == "actor_leftLeg_collider" || kv.Key == "actor_rightLeg_collider";
+            sensor.Setup(brain, spec.Role, spec.PartType, rb, colMap[kv.Key], host, spec.GroundCheck, lowerSupport);
+            sensors.Add(sensor);
+
+            if (ShouldCreateVRGripForLimb(kv.Key, in spec, coverage))
+            {
+                if (BeastGrips.AttachLimbGrip(rb, entity, marrowBody, host, colMap[kv.Key], scale, spec.HighPriorityGrip, out _) != null)
+                    hostEntries.Add((host, partGo.transform));
+            }
+        }
+        BeastGrips.FinalizeHostGrips(hostEntries);
+        ApplyInternalColliderIgnores(colMap, solidColliders);
+
+        // Looks: body and head skinned to the same bone list, in one jelly material of the
+        // beast's colour (shared by every beast of that colour) plus the eyes.
+        var bones = new Transform[GangBeastsAssets.BodyBoneNodeIndices.Length];
+        for (int i = 0; i < bones.Length; i++)
+        {
+            bones[i] = nodeTs[GangBeastsAssets.BodyBoneNodeIndices[i]];
+        }
+        Material jelly = GangBeastsAssets.CreateJellyMaterial(color);
+        Transform hipsT = FindChildByName(root, "actor_hips_collider");
+        SkinnedMeshRenderer bodySmr = CreateSkinnedPart(root, "GB_Body", GangBeastsAssets.BodyMesh, bones, hipsT, jelly);
+        SkinnedMeshRenderer headSmr = CreateSkinnedPart(root, "GB_Head", GangBeastsAssets.HeadMesh, bones, hipsT, jelly);
+
+        AttachCostumeAccessories(costume, nodeTs[GangBeastsAssets.HeadBoneNodeIndex], color, ModPreferences.QuestPerfMode.Value);
+
+        // Three KO stars 0.16 m out from the hidden root's centre, 120 degrees apart.
+        var starsRoot = new GameObject("GB_KOStars").transform;
+        starsRoot.SetParent(root, false);
+        var koStars = new List<Transform>(3);
+        for (int i = 0; i < 3; i++)
+        {
+            var star = new GameObject($"GB_KOStar_{i}");
+            star.transform.SetParent(starsRoot, false);
+            float ang = i * 120f * Mathf.Deg2Rad;
+            star.transform.localPosition = new Vector3(Mathf.Cos(ang) * 0.16f, 0f, Mathf.Sin(ang) * 0.16f);
+            star.AddComponent<MeshFilter>().sharedMesh = GangBeastsAssets.StarMesh;
+            var starRen = star.AddComponent<MeshRenderer>();
+            starRen.sharedMaterial = GangBeastsAssets.GetSharedStarMaterial();
+            starRen.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            koStars.Add(star.transform);
+        }
+        starsRoot.gameObject.SetActive(false);
+
+        var audio = rootGo.AddComponent<AudioSource>();
+        // Fully 3D, so a beast is heard from where it stands.
+        audio.spatialBlend = 1f;
+
+        brain.BindBeast(root, partBodies, marrowBodies, solidColliders, sensors, hosts, impacts, bodySmr, headSmr, audio,
+            starsRoot, koStars, archetype, gangId, scale, massScale, isWaveEnemy);
+
+        MelonLogger.Msg($"[GangBeastsAI] Spawned beast #{_spawnCounter}: {archetype}, gang {gangId}, {costume}{(isWaveEnemy ? ", wave enemy" : "")} at {position}.");
+        return brain;
+    }
+
+    /// <summary>
+    /// One skinned renderer under the root. The head mesh's second submesh is the eyes; a mesh
+    /// that is not loaded gives no renderer.
+    /// </summary>
+    private static SkinnedMeshRenderer CreateSkinnedPart(Transform root, string name, Mesh mesh, Transform[] bones, Transform rootBone, Material jelly)
+    {
+        if (mesh == null) return null;
+        var go = new GameObject(name);
+        go.transform.SetParent(root, false);
+        var smr = go.AddComponent<SkinnedMeshRenderer>();
+        smr.sharedMesh = mesh;
+        smr.bones = new Il2CppReferenceArray<Transform>(bones);
+        smr.rootBone = rootBone;
+        if (mesh.subMeshCount >= 2)
+            smr.sharedMaterials = new Il2CppReferenceArray<Material>(new Material[] { jelly, GangBeastsAssets.GetSharedEyeMaterial() });
+        else
+            smr.sharedMaterial = jelly;
+        smr.shadowCastingMode = ModPreferences.EnableShadows.Value ? UnityEngine.Rendering.ShadowCastingMode.On : UnityEngine.Rendering.ShadowCastingMode.Off;
+        smr.quality = GetSkinQuality(ModPreferences.VisualQuality.Value);
+        return smr;
     }
 
     private static void ResolveSafeSpawnPosition(Vector3 feetOrigin, Vector3 preferredDir, float distanceAhead, out Vector3 spawnPos, out Vector3 usedDir)
@@ -139,6 +387,16 @@ public static partial class GangBeastBuilder
             default:
                 solverIter = 8; velIter = 8; break;
         }
+    }
+
+    /// <summary>
+    /// Bones per vertex by visual quality: 1 for MaxFPSMinimal, 2 for QuestBalanced, 4 for
+    /// UltraFull.
+    /// </summary>
+    public static SkinQuality GetSkinQuality(BeastVisualQuality quality)
+    {
+        return quality == BeastVisualQuality.MaxFPSMinimal ? SkinQuality.Bone1
+            : quality == BeastVisualQuality.QuestBalanced ? SkinQuality.Bone2 : SkinQuality.Bone4;
     }
 
     /// <summary>

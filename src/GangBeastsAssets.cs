@@ -184,6 +184,58 @@ namespace GangBeastsAI
             return _sharedHairMats[UnityEngine.Random.Range(0, _sharedHairMats.Length)];
         }
 
+        /// <summary>
+        /// Builds a copy of the one opaque template material, stripped of textures and tinted. A
+        /// negative glossOverride or roughOverride keeps the jelly default (smoothness 0.55,
+        /// metallic 0). roughOverride feeds the metallic slot: 0.82 makes the gold glasses frame,
+        /// 0.02 the matte hair. baseMap, when given, is put back on the base colour slot after
+        /// the strip. The plain call (no overrides, no map) is the body jelly, shared per colour,
+        /// so ten red beasts use one material; any override gives a new material each call.
+        /// </summary>
+        public static Material CreateJellyMaterial(Color color, float glossOverride = -1f, float roughOverride = -1f, Texture baseMap = null)
+        {
+            bool plain = glossOverride < 0f && roughOverride < 0f && baseMap == null;
+            // The key packs the colour as 8-bit RGBA, e.g. pure opaque red is 0xFF0000FF.
+            uint key = ((uint)(Mathf.Clamp01(color.r) * 255f + 0.5f) << 24) | ((uint)(Mathf.Clamp01(color.g) * 255f + 0.5f) << 16)
+                     | ((uint)(Mathf.Clamp01(color.b) * 255f + 0.5f) << 8) | (uint)(Mathf.Clamp01(color.a) * 255f + 0.5f);
+            if (plain && _sharedJellyMatCache.TryGetValue(key, out Material cached) && cached != null && cached.Pointer != System.IntPtr.Zero)
+                return cached;
+
+            if (_templateOpaqueMat == null || _templateOpaqueMat.Pointer == System.IntPtr.Zero)
+            {
+                _templateOpaqueMat = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+                _templateOpaqueMat.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            }
+            var mat = new Material(_templateOpaqueMat);
+            mat.name = "GB_Jelly";
+            ClearMaterialTextures(mat);
+            if (baseMap != null) mat.SetTexture("_BaseMap", baseMap);
+            ApplySolidSurfaceProps(mat, color, glossOverride >= 0f ? glossOverride : 0.55f, roughOverride >= 0f ? roughOverride : 0f, Color.black);
+            mat.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            if (plain) _sharedJellyMatCache[key] = mat;
+            return mat;
+        }
+
+        /// <summary>Glossy near-black eyes, one material for every beast.</summary>
+        public static Material GetSharedEyeMaterial()
+        {
+            if (_sharedEyeMat == null || _sharedEyeMat.Pointer == System.IntPtr.Zero)
+                _sharedEyeMat = CreateJellyMaterial(new Color(0.03f, 0.03f, 0.03f, 1f), 0.9f, 0f);
+            return _sharedEyeMat;
+        }
+
+        /// <summary>Yellow KO stars that glow a little (emission at 60% of the tint).</summary>
+        public static Material GetSharedStarMaterial()
+        {
+            if (_sharedStarMat == null || _sharedStarMat.Pointer == System.IntPtr.Zero)
+            {
+                var yellow = new Color(1f, 0.86f, 0.15f, 1f);
+                _sharedStarMat = CreateJellyMaterial(yellow, 0.5f, 0f);
+                ApplySolidSurfaceProps(_sharedStarMat, yellow, 0.5f, 0f, yellow * 0.6f);
+            }
+            return _sharedStarMat;
+        }
+
         // Strip every texture slot from a material so that a plain color tint
         // shows without baked textures.
         private static void ClearMaterialTextures(Material mat)
@@ -225,6 +277,136 @@ namespace GangBeastsAI
         }
 
         // ══════════════════════ pack reading stuff ══════════════════════
+
+        /// <summary>
+        /// Reads the embedded pack once. The resource is gzip; inside, little-endian BinaryReader
+        /// values (strings are BinaryReader strings) in this order:
+        ///   string "GBPK", int version (1);
+        ///   int nodeCount, then per node: string name, int parentIndex (-1 for the root),
+        ///     3 floats local position, 4 floats local rotation (x, y, z, w), 3 floats local scale.
+        ///     A parent always comes before its children. Node 0 is the root; the physics nodes,
+        ///     named as GangBeastBuilder's part keys, are its direct children;
+        ///   int boneCount, boneCount ints (BodyBoneNodeIndices, the skinned meshes' bone order),
+        ///     int HeadBoneNodeIndex;
+        ///   int meshCount, then that many mesh records in the ReadRawMesh layout, found by name:
+        ///     "body" and "head" (skinned to the body bones; the head carries the blend shapes and
+        ///     a second submesh for the eyes), "cap" and "glasses" (two submeshes each), "moustache";
+        ///   int colorCount, then per colour: string name, 4 floats r, g, b, a (OfficialColors);
+        ///   int clipCount, then per clip: string category (punch_heavy, punch_light, swing, ko,
+        ///     vo_attack, vo_laugh, vo_hurt), string clip name, int frequency, int channels,
+        ///     int sampleCount, sampleCount floats.
+        /// Everything is read into locals first and published at the end, so a missing or broken
+        /// pack is logged and leaves every asset empty; nothing throws. A failed read is retried
+        /// on the next call, and so is one whose assets the engine has since destroyed (the star
+        /// mesh, built on every successful read, is then gone too).
+        /// </summary>
+        public static void EnsureLoaded()
+        {
+            if (IsLoaded && StarMesh != null) return;
+            try
+            {
+                using (Stream raw = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName))
+                {
+                    if (raw == null)
+                    {
+                        MelonLogger.Warning($"[GangBeastsAI] Asset pack '{ResourceName}' not found; beasts cannot be built.");
+                        return;
+                    }
+                    using (var gz = new GZipStream(raw, CompressionMode.Decompress))
+                    using (var br = new BinaryReader(gz))
+                    {
+                        if (br.ReadString() != "GBPK" || br.ReadInt32() != 1) throw new InvalidDataException("unknown pack header");
+
+                        var nodes = new List<SkeletonNodeDef>();
+                        int nodeCount = br.ReadInt32();
+                        for (int i = 0; i < nodeCount; i++)
+                        {
+                            nodes.Add(new SkeletonNodeDef
+                            {
+                                Name = br.ReadString(),
+                                ParentIndex = br.ReadInt32(),
+                                LocalPosition = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle()),
+                                LocalRotation = new Quaternion(br.ReadSingle(), br.ReadSingle(), br.ReadSingle(), br.ReadSingle()),
+                                LocalScale = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle())
+                            });
+                        }
+                        int[] bones = new int[br.ReadInt32()];
+                        for (int i = 0; i < bones.Length; i++) bones[i] = br.ReadInt32();
+                        int headBone = br.ReadInt32();
+
+                        var meshes = new Dictionary<string, RawMeshData>(System.StringComparer.OrdinalIgnoreCase);
+                        int meshCount = br.ReadInt32();
+                        for (int i = 0; i < meshCount; i++)
+                        {
+                            var rm = ReadRawMesh(br);
+                            meshes[rm.Name] = rm;
+                        }
+
+                        var colors = new List<(string, Color)>();
+                        int colorCount = br.ReadInt32();
+                        for (int i = 0; i < colorCount; i++)
+                            colors.Add((br.ReadString(), new Color(br.ReadSingle(), br.ReadSingle(), br.ReadSingle(), br.ReadSingle())));
+
+                        var clipsByCategory = new Dictionary<string, List<AudioClip>>(System.StringComparer.OrdinalIgnoreCase);
+                        var clipsByName = new List<(string, AudioClip)>();
+                        int clipCount = br.ReadInt32();
+                        for (int i = 0; i < clipCount; i++)
+                        {
+                            string category = br.ReadString();
+                            string clipName = br.ReadString();
+                            int frequency = br.ReadInt32();
+                            int channels = br.ReadInt32();
+                            int sampleCount = br.ReadInt32();
+                            var samples = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float>(sampleCount);
+                            for (int k = 0; k < sampleCount; k++) samples[k] = br.ReadSingle();
+                            // Samples count every channel, so a stereo clip of 800 samples is 400
+                            // frames long.
+                            var clip = AudioClip.Create(clipName, sampleCount / Mathf.Max(1, channels), channels, frequency, false);
+                            clip.SetData(samples, 0);
+                            clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
+                            if (!clipsByCategory.TryGetValue(category, out var list)) clipsByCategory[category] = list = new List<AudioClip>();
+                            list.Add(clip);
+                            clipsByName.Add((clipName, clip));
+                        }
+
+                        // Publish only once the whole pack has been read.
+                        SkeletonNodes.Clear(); SkeletonNodes.AddRange(nodes);
+                        BodyBoneNodeIndices = bones;
+                        HeadBoneNodeIndex = headBone;
+                        BodyMesh = meshes.TryGetValue("body", out var m) ? BuildUnityMesh(m, true, false, true) : null;
+                        HeadMesh = meshes.TryGetValue("head", out m) ? BuildUnityMesh(m, true, true, true) : null;
+                        CapMesh = meshes.TryGetValue("cap", out m) ? BuildUnityMesh(m, false, false, true) : null;
+                        GlassesMesh = meshes.TryGetValue("glasses", out m) ? BuildUnityMesh(m, false, false, true) : null;
+                        MustacheMesh = meshes.TryGetValue("moustache", out m) ? BuildUnityMesh(m, false, false, true) : null;
+                        StarMesh = BuildStarMesh();
+                        BlendAngry = FindShapeIndex(HeadMesh, "Angry");
+                        BlendHappy = FindShapeIndex(HeadMesh, "Happy");
+                        BlendShock = FindShapeIndex(HeadMesh, "Shock");
+                        BlendBlink = FindShapeIndex(HeadMesh, "Blink");
+                        BlendSquint = FindShapeIndex(HeadMesh, "Squint");
+                        BlendNervous = FindShapeIndex(HeadMesh, "Nervous");
+                        OfficialColors.Clear(); OfficialColors.AddRange(colors);
+                        AudioClip[] Category(string key) => clipsByCategory.TryGetValue(key, out var l) ? l.ToArray() : new AudioClip[0];
+                        _punchHeavyClips = Category("punch_heavy");
+                        _punchLightClips = Category("punch_light");
+                        _swingClips = Category("swing");
+                        _koClips = Category("ko");
+                        _voAttackClips = Category("vo_attack");
+                        _voLaughClips = Category("vo_laugh");
+                        _voHurtClips = Category("vo_hurt");
+                        _audioClips.Clear();
+                        foreach (var (clipName, clip) in clipsByName) _audioClips[clipName] = clip;
+                        IsLoaded = true;
+                    }
+                }
+                MelonLogger.Msg($"[GangBeastsAI] Asset pack loaded: {SkeletonNodes.Count} skeleton nodes, {OfficialColors.Count} colours, {_audioClips.Count} clips.");
+            }
+            catch (System.Exception ex)
+            {
+                MelonLogger.Error($"[GangBeastsAI] Asset pack could not be read: {ex.Message}");
+            }
+        }
+
 
         private sealed class RawMeshData
         {

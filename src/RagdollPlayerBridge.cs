@@ -115,6 +115,65 @@ namespace GangBeastsAI
             return Time.time < _postWakeGraceUntil;
         }
 
+        // ================= PLAYER PART QUERIES =================
+        /// <summary>True for anything under the player's rig, with the nearest rigidbody at or
+        /// above it (null when none) and the rig itself.</summary>
+        public static bool IsTransformPartOfPlayer(Transform t, out Rigidbody limbRb, out RigManager rig)
+        {
+            limbRb = null;
+            rig = Player.RigManager;
+            if (t == null || rig == null || rig.Pointer == IntPtr.Zero || !t.IsChildOf(rig.transform))
+            {
+                rig = null;
+                return false;
+            }
+            limbRb = t.GetComponentInParent<Rigidbody>();
+            return true;
+        }
+
+        /// <summary>The player's hands are the punch limbs: handIdx 0 left, 1 right, -1 for any
+        /// other part.</summary>
+        public static bool IsPlayerPunchLimb(Transform t, Rigidbody limbRb, out int handIdx)
+        {
+            handIdx = -1;
+            for (int i = 0; i < 2; i++)
+            {
+                Hand hand = i == 0 ? Player.LeftHand : Player.RightHand;
+                if (hand == null || hand.Pointer == IntPtr.Zero) continue;
+                if ((t != null && t.IsChildOf(hand.transform)) || (limbRb != null && limbRb.transform.IsChildOf(hand.transform)))
+                {
+                    handIdx = i;
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// True when a player hand within radius of point closes on it at 2.5 m/s or more (its
+        /// velocity along the line to the point). Example: a hand 0.8 m off moving 4 m/s at 30°
+        /// to that line closes at 3.5 m/s and counts.
+        /// </summary>
+        public static bool TryGetIncomingPlayerPunch(Vector3 point, float radius, out int handIdx)
+        {
+            handIdx = -1;
+            for (int i = 0; i < 2; i++)
+            {
+                Hand hand = i == 0 ? Player.LeftHand : Player.RightHand;
+                if (hand == null || hand.Pointer == IntPtr.Zero) continue;
+                Rigidbody rb = hand.GetComponent<Rigidbody>();
+                if (rb == null) continue;
+                Vector3 toPoint = point - rb.position;
+                if (toPoint.sqrMagnitude > radius * radius || toPoint.sqrMagnitude < 1e-6f) continue;
+                if (Vector3.Dot(rb.velocity, toPoint.normalized) >= 2.5f)
+                {
+                    handIdx = i;
+                    return true;
+                }
+            }
+            return false;
+        }
+
         // ================= PUNCH HAPTICS =================
         /// <summary>One-shot haptic buzz on the controller whose hand landed the punch.
         /// handSide: 0=left, 1=right, 2=both. Knockouts get a stronger, longer buzz.</summary>
@@ -152,6 +211,58 @@ namespace GangBeastsAI
             if (newVel.sqrMagnitude > (maxSpeed * maxSpeed))
                 newVel = newVel.normalized * maxSpeed;
             rb.velocity = newVel;
+        }
+
+        // ================= BEAST STRIKES ON THE PLAYER =================
+        private const float PlayerHitCooldown = 0.3f;
+        private const float PlayerKnockoutThreshold = 45f;
+        private const float SolidHitDamage = 8f;
+
+        /// <summary>
+        /// A beast's punch, headbutt or kick landed on the player. Hits in the post-wake grace or
+        /// within 0.3 s of the last counted one are ignored. The pelvis takes knockbackSpeed ×
+        /// PunchKnockbackMult plus 0.5 m/s up, capped at 9 m/s (example: 3 m/s at the default
+        /// 1.15 gives 3.45). With RagdollPlayerOnPunch, EverySolidPunch knocks the player down on
+        /// any hit of 8 damage or more, and KnockoutBuildup once the summed damage reaches 45
+        /// (four 13.2 punches: 52.8 on the fourth).
+        /// </summary>
+        public static void OnBeastStrikeHitPlayer(RigManager rig, Vector3 direction, float damage, float knockbackSpeed)
+        {
+            if (rig == null || rig.Pointer == IntPtr.Zero || rig.physicsRig == null) return;
+            float now = Time.time;
+            if (IsInPostWakeGrace || now - _lastPunchHitTime < PlayerHitCooldown) return;
+            _lastPunchHitTime = now;
+
+            PhysicsRig physRig = rig.physicsRig;
+            if (physRig.torso != null)
+                AddClampedVelocity(physRig.torso.rbPelvis, direction.normalized * (knockbackSpeed * ModPreferences.PunchKnockbackMult.Value) + Vector3.up * 0.5f, 9f);
+
+            if (ModPreferences.DealPlayerHealthDamage.Value)
+            {
+                try
+                {
+                    Health health = rig.GetComponent<Health>();
+                    if (health != null) health.TAKEDAMAGE(damage);
+                }
+                catch { }
+            }
+
+            if (!ModPreferences.RagdollPlayerOnPunch.Value || IsPlayerRagdolled(physRig)) return;
+            bool knockDown;
+            if (ModPreferences.RagdollTrigger.Value == RagdollTriggerMode.KnockoutBuildup)
+            {
+                _playerKnockoutDamage += damage;
+                knockDown = _playerKnockoutDamage >= PlayerKnockoutThreshold;
+            }
+            else
+                knockDown = damage >= SolidHitDamage;
+            if (!knockDown) return;
+
+            RagdollPlayerRig(rig);
+            _ragdolledByBeast = true;
+            _lastRagdollTime = now;
+            _autoStandUpTimer = ModPreferences.AutoStandUpSeconds.Value;
+            MelonLogger.Msg("[GangBeastsAI] A beast knocked the player down.");
         }
 
         public static void RagdollPlayerRig(RigManager rig)
