@@ -39,6 +39,8 @@ namespace GangBeastsAI.Example
 
         public Host(string workDir, bool ragdollPlayer = false)
         {
+            // A new game: the last host's level goes away first, so the last mod lets go of it.
+            Hooking.RaiseLevelUnloaded();
             Engine.Reset();
             Hooking.Reset();
             Page.Root = new Page("Root");
