@@ -297,12 +297,11 @@ namespace GangBeastsAI
         ///     int sampleCount, sampleCount floats.
         /// Everything is read into locals first and published at the end, so a missing or broken
         /// pack is logged and leaves every asset empty; nothing throws. A failed read is retried
-        /// on the next call, and so is one whose assets the engine has since destroyed (the star
-        /// mesh, built on every successful read, is then gone too).
+        /// on the next call.
         /// </summary>
         public static void EnsureLoaded()
         {
-            if (IsLoaded && StarMesh != null) return;
+            if (IsLoaded) return;
             try
             {
                 using (Stream raw = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName))

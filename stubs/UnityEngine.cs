@@ -912,10 +912,12 @@ namespace Stubs
         public static readonly List<MelonLoader.MelonMod> Mods = new List<MelonLoader.MelonMod>();
         private static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
 
-        // Destroys every live object (OnDestroy runs), sets time back to 0, drops mods and ignored pairs.
+        // Destroys every live scene object (OnDestroy runs), sets time back to 0, drops mods and ignored pairs.
+        // Assets flagged DontUnloadUnusedAsset outlive it, as they outlive a scene change in the engine.
         public static void Reset()
         {
-            foreach (var o in Object.Live.Values.ToList()) Object.Destroy(o);
+            foreach (var o in Object.Live.Values.ToList())
+                if ((o.hideFlags & HideFlags.DontUnloadUnusedAsset) == 0) Object.Destroy(o);
             Time.time = 0f;
             Time.realtimeSinceStartup = 0f;
             Mods.Clear();

@@ -27,7 +27,12 @@ namespace GangBeastsAI.Tests
             Assert.Equal("Gang Beasts AI", Main.Name);
             Assert.Equal(16, Main.Elements.Count);
             Assert.Equal(new[] { "Performance & Physics:12", "Beast & Waves Rules:10", "Player Ragdoll Settings:7", "AI & Combat Tuning:7" }, Pages());
-            Assert.Contains("[GangBeastsAI] Asset pack loaded", s.Output);
+            Assert.True(GangBeastsAssets.IsLoaded);
+            // Level-loaded reaches the mod: it ends the grace that standing up began.
+            s.Run("menu Player Ragdoll Settings/Force Stand Up Now");
+            Assert.True(RagdollPlayerBridge.IsInPostWakeGrace);
+            s.Run("load");
+            Assert.False(RagdollPlayerBridge.IsInPostWakeGrace);
             s.Run("menu Spawn Gang Beast", "unload");
             Assert.Empty(GangBeastBrain.ActiveBeasts);
         }
