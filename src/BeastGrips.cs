@@ -399,7 +399,7 @@ namespace GangBeastsAI
             float now = Time.time;
 
             // A destroyed beast or limb ends the pass at once, held or lingering.
-            if (pass.HeldBeast != null || pass.HeldLimbBody != null)
+            if ((object)pass.HeldBeast != null || (object)pass.HeldLimbBody != null)
             {
                 if (pass.HeldBeast == null || pass.HeldBeast.Pointer == IntPtr.Zero ||
                     pass.HeldLimbBody == null || pass.HeldLimbBody.Pointer == IntPtr.Zero)

@@ -405,8 +405,7 @@ namespace GangBeastsAI
             _autoStandUpTimer = 0f;
             _playerKnockoutDamage = 0f;
             _postWakeGraceUntil = -10.0f;
-            // The punch cooldown starts over too, so a hit stamped at 5 s in the last level
-            // cannot block the first hits of a new one whose clock starts at 0.
+            // Any running punch cooldown ends too.
             _lastPunchHitTime = -10f;
         }
     }

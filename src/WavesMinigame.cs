@@ -127,6 +127,16 @@ namespace GangBeastsAI
                 if (beast != null) _waveEnemies.Add(beast);
             }
 
+            // A wave that spawned no one does not count: it is neither announced nor cleared, and
+            // the same wave is tried again after the break. Example: with 2 allowed and 2 standing,
+            // wave 1 waits 4 s at a time until one of them is gone.
+            if (_waveEnemies.Count == 0)
+            {
+                _wave--;
+                _nextWaveTime = Time.time + BreakSeconds;
+                return;
+            }
+
             SendToast(_endless ? $"Wave {_wave}" : $"Wave {_wave} of {FiveWaveRunLength}",
                 $"{_waveEnemies.Count} Gang Beasts incoming!", NotificationType.Warning, 2.5f);
         }

@@ -64,8 +64,8 @@ namespace BoneLib.BoneMenu
         }
 
         public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, callback));
-        public IntElement CreateInt(string name, Color color, int startingValue, int increment, int minValue, int maxValue, Action<int> callback) => Add(new IntElement(name, startingValue, callback));
-        public FloatElement CreateFloat(string name, Color color, float startingValue, float increment, float minValue, float maxValue, Action<float> callback) => Add(new FloatElement(name, startingValue, callback));
+        public IntElement CreateInt(string name, Color color, int startingValue, int increment, int minValue, int maxValue, Action<int> callback) => Add(new IntElement(name, startingValue, minValue, maxValue, callback));
+        public FloatElement CreateFloat(string name, Color color, float startingValue, float increment, float minValue, float maxValue, Action<float> callback) => Add(new FloatElement(name, startingValue, minValue, maxValue, callback));
         public BoolElement CreateBool(string name, Color color, bool startingValue, Action<bool> callback) => Add(new BoolElement(name, startingValue, callback));
         public EnumElement CreateEnum(string name, Color color, Enum startingValue, Action<Enum> callback) => Add(new EnumElement(name, startingValue, callback));
 
@@ -100,11 +100,25 @@ namespace BoneLib.BoneMenu
         public T Value { get; set; }
         public Action<T> Callback { get; }
         public ValueElement(string name, T value, Action<T> callback) : base(name) { Value = value; Callback = callback; }
-        public void SetValue(T value) { Value = value; Callback?.Invoke(value); }
+        public void SetValue(T value) { Value = Keep(value); Callback?.Invoke(Value); }
+        // What the widget lets the user pick: a slider stays within its bounds, other widgets take any value.
+        protected virtual T Keep(T value) => value;
     }
 
-    public class IntElement : ValueElement<int> { public IntElement(string name, int value, Action<int> callback) : base(name, value, callback) { } }
-    public class FloatElement : ValueElement<float> { public FloatElement(string name, float value, Action<float> callback) : base(name, value, callback) { } }
+    public class IntElement : ValueElement<int>
+    {
+        private readonly int _min, _max;
+        public IntElement(string name, int value, int min, int max, Action<int> callback) : base(name, value, callback) { _min = min; _max = max; }
+        protected override int Keep(int value) => Math.Clamp(value, _min, _max);
+    }
+
+    public class FloatElement : ValueElement<float>
+    {
+        private readonly float _min, _max;
+        public FloatElement(string name, float value, float min, float max, Action<float> callback) : base(name, value, callback) { _min = min; _max = max; }
+        protected override float Keep(float value) => Math.Clamp(value, _min, _max);
+    }
+
     public class BoolElement : ValueElement<bool> { public BoolElement(string name, bool value, Action<bool> callback) : base(name, value, callback) { } }
     public class EnumElement : ValueElement<Enum> { public EnumElement(string name, Enum value, Action<Enum> callback) : base(name, value, callback) { } }
 }

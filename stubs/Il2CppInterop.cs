@@ -21,7 +21,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public Il2CppObjectBase(IntPtr pointer) { Pointer = pointer != IntPtr.Zero ? pointer : NewPointer(); }
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
-        public T Cast<T>() where T : Il2CppObjectBase => this as T ?? throw new InvalidCastException($"{GetType().Name} is not {typeof(T).Name}");
     }
 }
 

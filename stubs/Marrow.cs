@@ -16,7 +16,7 @@ namespace Il2CppSLZ.Marrow
     // The player's health, a component on the RigManager's GameObject; TAKEDAMAGE lowers curr_Health.
     public class Health : MonoBehaviour
     {
-        public float curr_Health = 100f, max_Health = 100f;
+        public float curr_Health = 100f;
         public void TAKEDAMAGE(float damage) => curr_Health -= damage;
     }
 

@@ -80,7 +80,6 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public ScriptableObject() { }
-        public ScriptableObject(IntPtr pointer) : base(pointer) { }
     }
 
     public sealed class GameObject : Object
@@ -225,8 +224,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
         public Vector3 InverseTransformPoint(Vector3 point)
@@ -427,8 +424,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         { hitInfo = default; return false; }
@@ -452,24 +447,10 @@ namespace UnityEngine
         public static int NameToLayer(string layerName) => -1;
     }
 
-    public struct Keyframe
-    {
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
-        public float time, value;
-    }
-
     public sealed class AnimationCurve
     {
-        private readonly List<Keyframe> _keys = new List<Keyframe>();
-        // Keys stay sorted by time; a second key at the same time is refused with -1.
-        public int AddKey(float time, float value)
-        {
-            int i = _keys.FindIndex(k => k.time >= time);
-            if (i >= 0 && _keys[i].time == time) return -1;
-            if (i < 0) i = _keys.Count;
-            _keys.Insert(i, new Keyframe(time, value));
-            return i;
-        }
+        // Nothing evaluates a curve in the stand-in, so its keys are not kept.
+        public void AddKey(float time, float value) { }
     }
 
     // ══════════════════════ meshes, materials, renderers ══════════════════════
@@ -491,23 +472,11 @@ namespace UnityEngine
         public Il2CppStructArray<Vector2> uv { get; set; } = new Il2CppStructArray<Vector2>(0);
         public Il2CppStructArray<Matrix4x4> bindposes { get; set; } = new Il2CppStructArray<Matrix4x4>(0);
         public Il2CppStructArray<BoneWeight> boneWeights { get; set; } = new Il2CppStructArray<BoneWeight>(0);
-        public Bounds bounds { get; set; }
 
-        public int subMeshCount
-        {
-            get => _subMeshes.Count;
-            set
-            {
-                while (_subMeshes.Count < value) _subMeshes.Add(new int[0]);
-                if (_subMeshes.Count > value) _subMeshes.RemoveRange(value, _subMeshes.Count - value);
-            }
-        }
-        public Il2CppStructArray<int> triangles
-        {
-            get => _subMeshes.SelectMany(s => s).ToArray();
-            set { subMeshCount = 1; _subMeshes[0] = value.ToArray(); }
-        }
-        public void SetTriangles(Il2CppStructArray<int> triangles, int submesh, bool calculateBounds = true) => _subMeshes[submesh] = triangles.ToArray();
+        // Triangles only serve rendering, which the stand-in does not do: just the submesh count is kept.
+        public int subMeshCount { get; set; }
+        public Il2CppStructArray<int> triangles { set => subMeshCount = 1; }
+        public void SetTriangles(Il2CppStructArray<int> triangles, int submesh, bool calculateBounds = true) { }
 
         // Frames are kept by shape name only; the deltas have no use without rendering.
         public int blendShapeCount => _blendShapeNames.Count;
@@ -518,14 +487,8 @@ namespace UnityEngine
             if (!_blendShapeNames.Contains(shapeName)) _blendShapeNames.Add(shapeName);
         }
 
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (var v in vertices) b.Encapsulate(v);
-            bounds = b;
-        }
-        // Normals only serve rendering, which the stand-in does not do.
+        // Bounds and normals only serve rendering, which the stand-in does not do.
+        public void RecalculateBounds() { }
         public void RecalculateNormals() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
     }
@@ -609,19 +572,10 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        private float[] _data = new float[0];
-        private int _channels;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name };
 
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, _channels = channels, _data = new float[lengthSamples * channels] };
-
-        // Writes interleaved samples from offsetSamples on; what does not fit is left out.
-        public bool SetData(Il2CppStructArray<float> data, int offsetSamples)
-        {
-            int start = offsetSamples * _channels;
-            for (int i = 0; i < data.Length && start + i < _data.Length; i++) _data[start + i] = data[i];
-            return true;
-        }
+        // Nothing plays the samples (the stand-in has no sound output), so they are not kept.
+        public void SetData(Il2CppStructArray<float> data, int offsetSamples) { }
     }
 
     public sealed class AudioSource : Behaviour
@@ -738,7 +692,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal)
@@ -754,7 +707,7 @@ namespace UnityEngine
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     }
 
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -771,11 +724,6 @@ namespace UnityEngine
             Vector3 t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
         }
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-        public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
         public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
@@ -852,15 +800,8 @@ namespace UnityEngine
 
     public struct Bounds
     {
-        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 center { get; set; }
-        public Vector3 extents { get; set; }
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
-        public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
-        public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+        public Vector3 center, size;
     }
 
     public struct Color

@@ -52,6 +52,18 @@ namespace GangBeastsAI.Tests
             Assert.Equal(7, GangBeastBrain.ActiveBeasts.Count);
         }
 
+        // A dead beast's 1 s cleanup is raised to 1.2 s (108 frames); wave 1 is tried again every 4 s.
+        [Fact]
+        public void FullRosterHoldsWaveOneBackUntilABeastIsGone()
+        {
+            using var s = new Session();
+            string o = s.Run("set Performance & Physics/Max Active Beasts 1", "set AI & Combat Tuning/Mortal Beasts (Can Die) true",
+                "set Performance & Physics/Defeated Cleanup Secs 1", "menu Spawn Gang Beast", "menu Start Waves Mode (5 Waves!)", "frames 800");
+            Assert.DoesNotContain("Wave 1", o);
+            Assert.DoesNotContain("VICTORY", o);
+            Assert.Contains("[Toast] Wave 1 of 5: 1 Gang Beasts incoming!", s.Run("attack 1 chest 100 Explosive", "frames 480"));
+        }
+
         [Fact]
         public void LevelUnloadStopsTheWaves()
         {
