@@ -843,9 +843,10 @@ namespace GangBeastsAI
         private static readonly Vector3 StandSpineTension = new Vector3(0f, 5.5f, 0f);
         private static readonly Vector3 DuckSpineTension = new Vector3(0f, 2.2f, 0f);
         /// <summary>
-        /// Run applies this to two pairs, chest against hips and chest against ball.
+        /// Run applies this to two pairs, chest against hips and chest against ball, so each
+        /// takes half the standing 5.5: 2.75 + 2.75 lift the chest as standing does.
         /// </summary>
-        private static readonly Vector3 RunSpineTensionHalf = new Vector3(0f, 5.5f, 0f);
+        private static readonly Vector3 RunSpineTensionHalf = new Vector3(0f, 2.75f, 0f);
         private static readonly Vector3 StrideHopTension = new Vector3(0f, 2.5f, 0f);
     }
 }

@@ -374,8 +374,9 @@ namespace GangBeastsAI
             if (!_ragdolledByBeast || !currentlyRagdolled)
                 return;
 
-            // Without the RagdollPlayer mod, clicking the right thumbstick stands the player up.
-            if (!_hasRagdollPlayerMod)
+            // When the built-in ragdoll is in use (no RagdollPlayer mod, or a style other than
+            // UseRagdollPlayerPref), clicking the right thumbstick stands the player up.
+            if (!_hasRagdollPlayerMod || ModPreferences.FallbackStyle.Value != FallbackRagdollStyle.UseRagdollPlayerPref)
             {
                 try
                 {

@@ -100,7 +100,10 @@ namespace GangBeastsAI.Tests
             var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --ragdollplayer")
             { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Directory.CreateTempSubdirectory("gb-").FullName });
             p.StandardInput.Write("set Player Ragdoll Settings/Ragdoll Player On Punch true\nmenu Spawn Gang Beast\nplayer 0 1.6 1.6\n" +
-                "contact 1 ball floor 1 stay 120\ncontact 1 rightHand player-head 4 stay 300\nmenu Player Ragdoll Settings/Force Stand Up Now\n");
+                "contact 1 ball floor 1 stay 120\ncontact 1 rightHand player-head 4 stay 300\nmenu Player Ragdoll Settings/Force Stand Up Now\n" +
+                // Another style than UseRagdollPlayerPref takes the built-in ragdoll, so the stick stands the player up.
+                "set Player Ragdoll Settings/Ragdoll Mode Override ArmControlOnly\nset Player Ragdoll Settings/Auto Stand-Up (0=Manual) 0\n" +
+                "contact 1 rightHand player-head 4 stay 300\nstatus\npress stick\nstatus\n");
             p.StandardInput.Close();
             string o = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
@@ -108,6 +111,8 @@ namespace GangBeastsAI.Tests
             int down = o.IndexOf("[RagdollPlayer] RagdollRig"), up = o.IndexOf("[RagdollPlayer] UnragdollRig");
             Assert.True(down > 0 && up > down, o);
             Assert.Contains("A beast knocked the player down", o);
+            Assert.Contains("player ragdolled", o);
+            Assert.EndsWith("player standing", o.TrimEnd());
         }
     }
 }
