@@ -194,7 +194,7 @@ public sealed partial class FemurControl
             // The cast starts 0.1 × Scale above the ball and sweeps 0.2 × Scale down, so it
             // reaches 0.1 × Scale below the ball. At Scale 1 this is a 0.15 m sphere.
             if (Physics.SphereCast(footPos + Vector3.up * (0.1f * _actor.Scale), safeRadius, Vector3.down,
-                out RaycastHit hit, 0.20f * _actor.Scale, -2081194553, QueryTriggerInteraction.Ignore))
+                out RaycastHit hit, 0.20f * _actor.Scale, BeastGrips.SolidRayMask, QueryTriggerInteraction.Ignore))
             {
                 if (hit.transform != null && !hit.transform.IsChildOf(_actor.transform) &&
                     hit.normal.y >= 0.55f)
@@ -441,7 +441,7 @@ public sealed partial class FemurControl
 
     private bool RaycastEnvironment(Vector3 origin, Vector3 dir, float dist)
     {
-        if (Physics.Raycast(origin, dir, out RaycastHit hit, dist, -2081194553, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(origin, dir, out RaycastHit hit, dist, BeastGrips.SolidRayMask, QueryTriggerInteraction.Ignore))
         {
             if (hit.transform != null && !hit.transform.IsChildOf(_actor.transform))
             {

@@ -444,7 +444,7 @@ namespace GangBeastsAI
             float d = dir.magnitude;
             if (d < 0.6f) return false;
             // The ray stops 0.32 short of the head point.
-            if (Physics.Raycast(fromEye, dir / d, out RaycastHit hit, d - 0.32f, -2081194553, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(fromEye, dir / d, out RaycastHit hit, d - 0.32f, BeastGrips.SolidRayMask, QueryTriggerInteraction.Ignore))
             {
                 // Upward-facing surfaces such as floors and gentle slopes never block.
                 if (hit.normal.y > 0.65f) return false;
@@ -507,7 +507,7 @@ namespace GangBeastsAI
                 {
                     float checkDist = d * 2.40f;
                     Vector3 rayStart = hips + dir * checkDist + Vector3.up * 0.8f;
-                    if (Physics.Raycast(hips + Vector3.up * 0.4f, dir, out RaycastHit wallHit, checkDist, -2081194553, QueryTriggerInteraction.Ignore))
+                    if (Physics.Raycast(hips + Vector3.up * 0.4f, dir, out RaycastHit wallHit, checkDist, BeastGrips.SolidRayMask, QueryTriggerInteraction.Ignore))
                     {
                         // A wall before the probe ends that direction. Hits on this beast's own
                         // colliders are ignored.
@@ -517,7 +517,7 @@ namespace GangBeastsAI
 
                     // A probe is a ledge if no ground lies within 3.1 below a point 0.8 above it,
                     // or if the ground found is more than 2.2 below the hips.
-                    if (!Physics.Raycast(rayStart, Vector3.down, out RaycastHit groundHit, 3.10f, -2081194553, QueryTriggerInteraction.Ignore) ||
+                    if (!Physics.Raycast(rayStart, Vector3.down, out RaycastHit groundHit, 3.10f, BeastGrips.SolidRayMask, QueryTriggerInteraction.Ignore) ||
                         hips.y - groundHit.point.y > 2.2f)
                     {
                         // The point is pulled 0.9 back toward the beast, with a minimum of 0.6. So

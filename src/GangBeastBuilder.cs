@@ -333,7 +333,7 @@ public static partial class GangBeastBuilder
             // (normal.y below 0.55, about 57 degrees or more from flat). The player rig and
             // existing beasts are never treated as walls. The ray runs 0.4 m past the wanted
             // distance, so a wall just beyond the spawn point still pulls it back.
-            if (Physics.Raycast(eye, candidateDir, out var wallHit, distanceAhead + 0.4f, -2081194553, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(eye, candidateDir, out var wallHit, distanceAhead + 0.4f, BeastGrips.SolidRayMask, QueryTriggerInteraction.Ignore))
             {
                 bool isPlayer = rigTransform != null && wallHit.transform != null && wallHit.transform.IsChildOf(rigTransform);
                 bool isHumanoid = wallHit.rigidbody != null && GangBeastBrain.TryGetBeastByRigidbody(wallHit.rigidbody, out _);
@@ -351,7 +351,7 @@ public static partial class GangBeastBuilder
             // be walkable (normal.y at least 0.5, so slopes up to 60 degrees). It must not be part
             // of the player rig, and it must lie within 3.6 m of the feet height, so a ledge or
             // pit far above or below is rejected.
-            if (Physics.Raycast(target + Vector3.up * 2.1f, Vector3.down, out var floorHit, 6.5f, -2081194553, QueryTriggerInteraction.Ignore)
+            if (Physics.Raycast(target + Vector3.up * 2.1f, Vector3.down, out var floorHit, 6.5f, BeastGrips.SolidRayMask, QueryTriggerInteraction.Ignore)
                 && floorHit.transform != null
                 && floorHit.normal.y >= 0.5f
                 && (rigTransform == null || !floorHit.transform.IsChildOf(rigTransform))
