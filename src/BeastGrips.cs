@@ -235,7 +235,7 @@ namespace GangBeastsAI
             float minGripDim = Mathf.Min(box.x, Mathf.Min(box.y, box.z));
             // Edge padding is a quarter of the thinnest grip side, kept within 0.01–0.03. Every
             // side is at least 0.135, so this always gives 0.03 (0.135 × 0.25 = 0.034, clamped).
-            grip.edgePadding = Mathf.Clamp(minGripDim * ReleasePassLingerSeconds, 0.01f, 0.03f);
+            grip.edgePadding = Mathf.Clamp(minGripDim * 0.25f, 0.01f, 0.03f);
 
             HandPose facePose = ResolveHandPose("BoxFaceGrip");
             // A missing edge, corner or sandwich pose falls back to the face pose. Edge and corner

@@ -23,12 +23,11 @@ namespace GangBeastsAI
 
     public enum AIDifficultyMode { SillyGoober, NormalWaves, RowdyBrawler, Nightmare }
 
-    // (int) >= 2 are the two PC presets, which skip punch CCD.
+    // HighEcoPC and the presets after it are the two PC presets, which skip punch CCD.
     public enum PhysicsQualityPreset { PotatoMaxFPS, Quest3SBalanced, HighEcoPC, UltraAuthentic }
 
     public enum AITickRateMode { FullPhysicsRate, SmartAdaptive, EcoHalfRate }
 
-    // MaxFPSMinimal must stay 0: the face code tests (int)VisualQuality == 0.
     public enum BeastVisualQuality { MaxFPSMinimal, QuestBalanced, UltraFull }
 
     public enum BeastGripCoverage { Essential4Limbs, SmartCore8Limbs, FullBody16Limbs }

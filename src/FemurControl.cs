@@ -674,7 +674,7 @@ public sealed partial class FemurControl
             return;
         }
 
-        GangBeastBrain? grabbedBeast = _actor.GetGrabbedBeast();
+        GangBeastBrain grabbedBeast = _actor.GetGrabbedBeast();
         // A grabbed beast that is still conscious is dropped without a toss, and the target is
         // cleared.
         if (grabbedBeast != null && !grabbedBeast.IsUnconscious)

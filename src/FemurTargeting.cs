@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BoneLib;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using MelonLoader;
 using UnityEngine;
 using Il2CppSLZ.Marrow.AI;
@@ -104,7 +103,7 @@ namespace GangBeastsAI
             {
                 // A zero Pointer means the native object is gone even though the managed wrapper
                 // is not null.
-                if (TargetBeast == null || ((Il2CppObjectBase)TargetBeast).Pointer == System.IntPtr.Zero || TargetBeast.IsDead)
+                if (TargetBeast == null || TargetBeast.Pointer == IntPtr.Zero || TargetBeast.IsDead)
                 {
                     ClearTarget();
                     _targetUpdateTimer = 0f;
@@ -116,7 +115,7 @@ namespace GangBeastsAI
             }
             else if (CurrentKind == FemurTargetKind.BonelabNpc)
             {
-                if (TargetNpc == null || ((Il2CppObjectBase)TargetNpc).Pointer == System.IntPtr.Zero || TargetNpc.isDead)
+                if (TargetNpc == null || TargetNpc.Pointer == IntPtr.Zero || TargetNpc.isDead)
                 {
                     ClearTarget();
                     _targetUpdateTimer = 0f;
@@ -142,7 +141,7 @@ namespace GangBeastsAI
             {
                 // Losing a prop does not reset the timer, so a new target waits for the regular
                 // scan.
-                if (TargetPropRb == null || ((Il2CppObjectBase)TargetPropRb).Pointer == System.IntPtr.Zero)
+                if (TargetPropRb == null || TargetPropRb.Pointer == IntPtr.Zero)
                     ClearTarget();
             }
 
@@ -176,7 +175,7 @@ namespace GangBeastsAI
         {
             // These defaults are still written when the method returns false.
             chestOrCenterPos = LastKnownTargetPos;
-            headOrUpperPos = LastKnownTargetPos + Vector3.up * TargetUpdateFreq;
+            headOrUpperPos = LastKnownTargetPos + Vector3.up * 0.25f;
             velocity = Vector3.zero;
             approxRadius = 0.28f;
 
@@ -189,7 +188,7 @@ namespace GangBeastsAI
                     LastKnownTargetPos = chestOrCenterPos;
                     return true;
                 case FemurTargetKind.Beast:
-                    if (TargetBeast == null || ((Il2CppObjectBase)TargetBeast).Pointer == System.IntPtr.Zero || TargetBeast.IsDead) return false;
+                    if (TargetBeast == null || TargetBeast.Pointer == IntPtr.Zero || TargetBeast.IsDead) return false;
                     chestOrCenterPos = TargetBeast.ChestPosition;
                     headOrUpperPos = TargetBeast.HeadPosition;
                     velocity = TargetBeast.ChestVelocity;
@@ -198,7 +197,7 @@ namespace GangBeastsAI
                     LastKnownTargetPos = chestOrCenterPos;
                     return true;
                 case FemurTargetKind.BonelabNpc:
-                    if (TargetNpc == null || ((Il2CppObjectBase)TargetNpc).Pointer == System.IntPtr.Zero || TargetNpc.isDead) return false;
+                    if (TargetNpc == null || TargetNpc.Pointer == IntPtr.Zero || TargetNpc.isDead) return false;
                     var pm = TargetNpc.puppetMaster;
                     Transform tr = (pm != null && pm.targetRoot != null) ? pm.targetRoot : TargetNpc.transform;
                     Rigidbody rb = null;
@@ -215,7 +214,7 @@ namespace GangBeastsAI
                     LastKnownTargetPos = chestOrCenterPos;
                     return true;
                 case FemurTargetKind.Prop:
-                    if (TargetPropRb == null || ((Il2CppObjectBase)TargetPropRb).Pointer == System.IntPtr.Zero) return false;
+                    if (TargetPropRb == null || TargetPropRb.Pointer == IntPtr.Zero) return false;
                     chestOrCenterPos = TargetPropRb.worldCenterOfMass;
                     headOrUpperPos = chestOrCenterPos;
                     velocity = TargetPropRb.velocity;
@@ -314,7 +313,7 @@ namespace GangBeastsAI
                 for (int i = 0; i < _cachedNpcs.Count; i++)
                 {
                     AIBrain npc = _cachedNpcs[i];
-                    if (npc == null || ((Il2CppObjectBase)npc).Pointer == System.IntPtr.Zero || npc.isDead) continue;
+                    if (npc == null || npc.Pointer == IntPtr.Zero || npc.isDead) continue;
                     bool down = IsBonelabNpcDowned(npc);
                     if (down && !grabDowned) continue;
                     // The chest is taken 0.95 above the NPC's root, as in TryGetTargetAimData.
@@ -358,7 +357,7 @@ namespace GangBeastsAI
             for (int i = 0; i < _cachedNpcs.Count; i++)
             {
                 AIBrain npc = _cachedNpcs[i];
-                if (npc == null || ((Il2CppObjectBase)npc).Pointer == System.IntPtr.Zero) continue;
+                if (npc == null || npc.Pointer == IntPtr.Zero) continue;
                 if (IsBonelabNpcDowned(npc) && (npc.transform.position - hips).sqrMagnitude <= rSq)
                     return true;
             }
@@ -371,7 +370,7 @@ namespace GangBeastsAI
             head = Vector3.zero;
             velocity = Vector3.zero;
             PhysicsRig rig = Player.PhysicsRig;
-            if (rig == null || rig.Pointer == System.IntPtr.Zero) return false;
+            if (rig == null || rig.Pointer == IntPtr.Zero) return false;
             Transform headT = Player.Head != null ? Player.Head : rig.m_head;
             Rigidbody pelvis = rig.torso != null ? rig.torso.rbPelvis : null;
             if (headT == null || pelvis == null) return false;
@@ -476,7 +475,7 @@ namespace GangBeastsAI
         private static bool IsBonelabNpcDowned(AIBrain npc)
         {
             // A null or destroyed NPC counts as downed.
-            if (npc == null || ((Il2CppObjectBase)npc).Pointer == System.IntPtr.Zero) return true;
+            if (npc == null || npc.Pointer == IntPtr.Zero) return true;
             if (npc.isDead) return true;
             try
             {

@@ -607,7 +607,7 @@ namespace GangBeastsAI
         private void UpdateDynamicPunchCcd(bool forceOff)
         {
             // CCD is expensive: only switch it on for active punches.
-            if ((int)ModPreferences.PhysicsQuality.Value >= 2)
+            if (ModPreferences.PhysicsQuality.Value >= PhysicsQualityPreset.HighEcoPC)
             {
                 return;
             }
@@ -929,7 +929,7 @@ namespace GangBeastsAI
                     backFacing = false,
                     OrderInPool = 0,
                     collider = proxyCol,
-                    attackType = (Il2CppSLZ.Marrow.Data.AttackType)2 // Blunt
+                    attackType = Il2CppSLZ.Marrow.Data.AttackType.Blunt
                 };
                 targetImpact.ReceiveAttack(atk);
             }
@@ -1453,7 +1453,7 @@ namespace GangBeastsAI
 
             // With distance LOD on, faces beyond 14 m freeze (196 = 14²). The blink and expression
             // timers above still run.
-            if (!ModPreferences.EnableFacialBlendShapes.Value || (int)ModPreferences.VisualQuality.Value == 0 ||
+            if (!ModPreferences.EnableFacialBlendShapes.Value || ModPreferences.VisualQuality.Value == BeastVisualQuality.MaxFPSMinimal ||
                 (ModPreferences.DynamicDistanceLOD.Value && _distToPlayerSq > 196f))
             {
                 return;
