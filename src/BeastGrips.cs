@@ -204,12 +204,12 @@ namespace GangBeastsAI
             gripGo.transform.localRotation = Quaternion.identity;
             gripGo.transform.localScale = Vector3.one;
 
-            BoxCollider box_col = gripGo.AddComponent<BoxCollider>();
+            BoxCollider boxCol = gripGo.AddComponent<BoxCollider>();
             // A trigger lets the enlarged grip volume register hands without physically pushing
             // against anything.
-            box_col.isTrigger = true;
-            box_col.center = Vector3.zero;
-            box_col.size = box;
+            boxCol.isTrigger = true;
+            boxCol.center = Vector3.zero;
+            boxCol.size = box;
 
             BoxGrip grip = gripGo.AddComponent<BoxGrip>();
 
@@ -267,7 +267,7 @@ namespace GangBeastsAI
             grip.forceGrabFace = BoxGrip.Faces.Bottom;
             grip.forceGrabTop = BoxGrip.Faces.Top;
 
-            grip._boxCollider = box_col;
+            grip._boxCollider = boxCol;
             // Grip's on-box query uses (position - _boxCenter) vs _boxExtents; must align with the trigger.
             grip._boxCenter = Vector3.zero;
             grip._boxSize = box;

@@ -354,21 +354,21 @@ namespace GangBeastsAI
         {
             float speedUserMult = Mathf.Clamp(ModPreferences.MoveSpeedMult.Value, 0.1f, 3.0f);
             float cycleRate = profile.CycleModifier * speedUserMult;
-            float poseWhole;
+            float poseRate;
             // Below normal speed the gait slows less than travel does. Example: 0.5 gives slowFrac
             // 0.64, so legs cycle at 64% while the ball is driven at 50%. At 1 and above both
             // rates match.
             if (speedUserMult < 1f)
             {
                 float slowFrac = Mathf.Lerp(0.28f, 1f, speedUserMult);
-                poseWhole = profile.CycleModifier * slowFrac;
+                poseRate = profile.CycleModifier * slowFrac;
             }
             else
             {
-                poseWhole = profile.CycleModifier * speedUserMult;
+                poseRate = profile.CycleModifier * speedUserMult;
             }
 
-            RunCycleUpdate(fdt, poseWhole);
+            RunCycleUpdate(fdt, poseRate);
 
             RunCyclePoseBody(dtScale, postureScale, lowerSupportGrounded, speedUserMult, chestUp, chestFwd, out Vector3 hipsUp);
 
@@ -428,14 +428,14 @@ namespace GangBeastsAI
             // forward for a horizontal unit dir.
             float runLean = 0.28f * Mathf.Clamp(speedUserMult, 0.4f, 1.25f);
             // Only chest and waist take the run lean; hips keep world up below.
-            Vector3 hipsUpAlign = _control.Run ? (desiredUp + dir * runLean).normalized : desiredUp;
+            Vector3 torsoUp = _control.Run ? (desiredUp + dir * runLean).normalized : desiredUp;
             ReadUpAndForward(_actor.HeadT, out Vector3 headUp, out Vector3 headFwd);
             AlignToVector(_actor.HeadRb, headUp, desiredUp, 0.1f, 3f * speed);
             AlignToVector(_actor.HeadRb, headFwd, dir, 0.1f, 3f * speed);
-            AlignToVector(_actor.ChestRb, chestUp, hipsUpAlign, 0.1f, 4.5f * speed);
+            AlignToVector(_actor.ChestRb, chestUp, torsoUp, 0.1f, 4.5f * speed);
             AlignToVector(_actor.ChestRb, chestFwd, dir, 0.1f, 4.5f * speed);
             ReadUpAndForward(_actor.WaistT, out Vector3 waistUp, out Vector3 waistFwd);
-            AlignToVector(_actor.WaistRb, waistUp, hipsUpAlign, 0.1f, 4f * speed);
+            AlignToVector(_actor.WaistRb, waistUp, torsoUp, 0.1f, 4f * speed);
             AlignToVector(_actor.WaistRb, waistFwd, dir, 0.1f, 3f * speed);
             // hipsUp is the current pelvis up, returned so that leg targets bend relative to the
             // pelvis tilt.

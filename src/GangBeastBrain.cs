@@ -568,7 +568,7 @@ namespace GangBeastsAI
             UpdateGrabStamina(dt);
 
             // Scan player controller grabs once per physics tick
-            int heldHands = BeastGrips.CountPlayerHandsHolding(this, out bool holdingLeft, out bool holdingRight);
+            int heldHands = BeastGrips.CountPlayerHandsHolding(this, out bool holdingUpperOrTorso, out bool holdingLegOrFoot);
             if (heldHands > 0)
             {
                 // Keeps IsPlayerHandledOrThrown true for 1.65 s after the last hold, so a thrown
@@ -596,7 +596,7 @@ namespace GangBeastsAI
 
             _control.ProcessFixedUpdate(dt, in _profile);
             UpdateDynamicPunchCcd(forceOff: false);
-            _movement.ProcessFixedUpdate(dt, frameScaled, in _profile, heldHands, holdingLeft, holdingRight);
+            _movement.ProcessFixedUpdate(dt, frameScaled, in _profile, heldHands, holdingUpperOrTorso, holdingLegOrFoot);
         }
 
         private int _fixedFrameCounter;
@@ -853,8 +853,8 @@ namespace GangBeastsAI
                 if (rb == null || rb.Pointer == IntPtr.Zero) continue;
                 // Only the ball rigidbody gets the 0.80 landing drag; every other body returns to
                 // 1.60.
-                bool isThighOrFoot = (_ballRb != null && rb.Pointer == _ballRb.Pointer);
-                rb.drag = active ? 0.25f : (isThighOrFoot ? 0.80f : 1.60f);
+                bool isBall = (_ballRb != null && rb.Pointer == _ballRb.Pointer);
+                rb.drag = active ? 0.25f : (isBall ? 0.80f : 1.60f);
             }
         }
 
@@ -956,10 +956,10 @@ namespace GangBeastsAI
                 if (relSpeed < 4.0f) return;
             }
 
-            Rigidbody vmLimbRb = null;
-            bool hitPlayer = !isBeast && RagdollPlayerBridge.IsTransformPartOfPlayer(otherTrans, out vmLimbRb, out _);
+            Rigidbody playerLimbRb = null;
+            bool hitPlayer = !isBeast && RagdollPlayerBridge.IsTransformPartOfPlayer(otherTrans, out playerLimbRb, out _);
             int hapticHandIdx = -1;
-            bool playerStrikeToUs = hitPlayer && RagdollPlayerBridge.IsPlayerPunchLimb(otherTrans, vmLimbRb, out hapticHandIdx);
+            bool playerStrikeToUs = hitPlayer && RagdollPlayerBridge.IsPlayerPunchLimb(otherTrans, playerLimbRb, out hapticHandIdx);
 
             bool isHeldByPlayerOurSide = BeastGrips.CountPlayerHandsHolding(this, out _) > 0;
             bool isHandledOrThrown = isHeldByPlayerOurSide || this.IsPlayerHandledOrThrown || (isBeast && otherBeast.IsPlayerHandledOrThrown);
@@ -999,9 +999,9 @@ namespace GangBeastsAI
                 killShot = ModPreferences.PunchesToKnockOut.Value <= 1;
 
                 var pushNormal = -contact.normal;
-                if (vmLimbRb != null)
+                if (playerLimbRb != null)
                 {
-                    var vel = vmLimbRb.velocity;
+                    var vel = playerLimbRb.velocity;
                     // The push leans toward the player's limb motion once that limb moves faster
                     // than 1 m/s.
                     if (vel.sqrMagnitude > 1.0f) pushNormal = (pushNormal + vel.normalized).normalized;
@@ -1253,11 +1253,11 @@ namespace GangBeastsAI
 
             // The laugh plays at most once per grab session, when the grabbed beast is itself
             // holding something. The flag clears only when both hands are free.
-            if (!_triggeredBudBudThisGrab && TryGetBeastByRigidbody(targetRb, out var grabbedBeast))
+            if (!_laughedThisGrab && TryGetBeastByRigidbody(targetRb, out var grabbedBeast))
             {
                 if (grabbedBeast.HasLeftGrabJoint || grabbedBeast.HasRightGrabJoint)
                 {
-                    _triggeredBudBudThisGrab = true;
+                    _laughedThisGrab = true;
                     PlayVoice(GangBeastsAssets.GetRandomLaughVoice(), 0.95f, force: true);
                 }
             }
@@ -1280,7 +1280,7 @@ namespace GangBeastsAI
 
             if (!HasLeftGrabJoint && !HasRightGrabJoint)
             {
-                _triggeredBudBudThisGrab = false;
+                _laughedThisGrab = false;
                 return;
             }
 
@@ -1297,7 +1297,7 @@ namespace GangBeastsAI
         private Rigidbody _rightGrabTargetRb;
         private bool _rightGrabIsWorldLedge;
         private float _grabHoldStaminaTimer;
-        private bool _triggeredBudBudThisGrab;
+        private bool _laughedThisGrab;
 
         /// <summary>
         /// A hand holds while its joint lives; the engine destroys a joint past its 7500 break

@@ -336,8 +336,8 @@ public static partial class GangBeastBuilder
             if (Physics.Raycast(eye, candidateDir, out var wallHit, distanceAhead + 0.4f, BeastGrips.SolidRayMask, QueryTriggerInteraction.Ignore))
             {
                 bool isPlayer = rigTransform != null && wallHit.transform != null && wallHit.transform.IsChildOf(rigTransform);
-                bool isHumanoid = wallHit.rigidbody != null && GangBeastBrain.TryGetBeastByRigidbody(wallHit.rigidbody, out _);
-                if (!isPlayer && !isHumanoid && wallHit.normal.y < 0.55f)
+                bool isBeast = wallHit.rigidbody != null && GangBeastBrain.TryGetBeastByRigidbody(wallHit.rigidbody, out _);
+                if (!isPlayer && !isBeast && wallHit.normal.y < 0.55f)
                 {
                     // Keeps 0.55 m between the spawn point and the wall. Example: a hit at 2.0 m
                     // allows 1.45 m. A hit at 1.6 m leaves 1.05 m, which is below the 1.15 m
@@ -649,17 +649,17 @@ public static partial class GangBeastBuilder
             var capBrimMat = GangBeastsAssets.CreateJellyMaterial(capBrim, glossOverride: 0.35f, roughOverride: 0.1f);
 
             capGo.AddComponent<MeshFilter>().sharedMesh = GangBeastsAssets.CapMesh;
-            var capRenCap = capGo.AddComponent<MeshRenderer>();
+            var capRen = capGo.AddComponent<MeshRenderer>();
             // Only the cap can cast a shadow, and only without questPerf; glasses and moustache
             // never do.
-            if (questPerf) capRenCap.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            if (questPerf) capRen.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
             // With two or more submeshes, the first takes the crown material and the second the
             // brim. A single-submesh cap is drawn entirely in the crown colour.
             if (GangBeastsAssets.CapMesh.subMeshCount >= 2)
-                capRenCap.materials = new Il2CppReferenceArray<Material>(new Material[] { capBodyMat, capBrimMat });
+                capRen.materials = new Il2CppReferenceArray<Material>(new Material[] { capBodyMat, capBrimMat });
             else
-                capRenCap.sharedMaterial = capBodyMat;
+                capRen.sharedMaterial = capBodyMat;
         }
 
         if (wantGlasses && GangBeastsAssets.GlassesMesh != null)

@@ -557,7 +557,7 @@ namespace GangBeastsAI
             if (includeShapes && raw.BlendShapes.Count > 0)
             {
                 // Tangent deltas are always zero, so one zero array is shared by every frame.
-                var zeroDN = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+                var zeroTangentDeltas = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
                 foreach (var bs in raw.BlendShapes)
                 {
                     var dv = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
@@ -569,7 +569,7 @@ namespace GangBeastsAI
                     }
                     // A frame that Unity rejects is skipped silently. Its name then can't be
                     // found, and the matching Blend index stays -1.
-                    try { mesh.AddBlendShapeFrame(bs.Name, bs.Weight, dv, dn, zeroDN); }
+                    try { mesh.AddBlendShapeFrame(bs.Name, bs.Weight, dv, dn, zeroTangentDeltas); }
                     catch { }
                 }
             }

@@ -200,8 +200,8 @@ namespace GangBeastsAI
                 );
                 WavesMinigame.SendToast("Bodyguard Spawned!", "This Brute fights enemy Beasts & BONELAB NPCs for you!", NotificationType.Success, 2.5f);
             });
-            _mainPage.CreateFunction("Start Waves Mode (5 Waves!)", purple, () => { WavesMinigame.StartWaves(experiment: false); });
-            _mainPage.CreateFunction("Start Endless Survival Waves!", Color.cyan, () => { WavesMinigame.StartWaves(experiment: true); });
+            _mainPage.CreateFunction("Start Waves Mode (5 Waves!)", purple, () => { WavesMinigame.StartWaves(endless: false); });
+            _mainPage.CreateFunction("Start Endless Survival Waves!", Color.cyan, () => { WavesMinigame.StartWaves(endless: true); });
             _mainPage.CreateFunction("Stop Active Waves", red, () => { WavesMinigame.StopWaves(triggerPlayerRagdollMercy: false); });
 
             // Whole punches from 1 to 15. Changes are pushed straight to beasts already in the

@@ -69,11 +69,11 @@ namespace GangBeastsAI
                             // Both methods must be static and take exactly one RigManager. If
                             // either one is missing, the built-in handler is used.
                             MethodInfo ragMethod = modType.GetMethod("RagdollRig", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { typeof(RigManager) }, null);
-                            MethodInfo unrag     = modType.GetMethod("UnragdollRig", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { typeof(RigManager) }, null);
-                            if (ragMethod != null && unrag != null)
+                            MethodInfo unragMethod = modType.GetMethod("UnragdollRig", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { typeof(RigManager) }, null);
+                            if (ragMethod != null && unragMethod != null)
                             {
                                 _extRagdollRig = (Action<RigManager>)Delegate.CreateDelegate(typeof(Action<RigManager>), ragMethod);
-                                _extUnragdollRig = (Action<RigManager>)Delegate.CreateDelegate(typeof(Action<RigManager>), unrag);
+                                _extUnragdollRig = (Action<RigManager>)Delegate.CreateDelegate(typeof(Action<RigManager>), unragMethod);
                                 _hasRagdollPlayerMod = true;
                                 MelonLogger.Msg("[GangBeastsAI] Hooked into Quillon's RagdollPlayer mod API natively!");
                                 break;

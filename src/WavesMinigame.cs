@@ -38,11 +38,11 @@ namespace GangBeastsAI
             catch { }
         }
 
-        /// <summary>experiment false runs five waves, true runs endless survival.</summary>
-        public static void StartWaves(bool experiment)
+        /// <summary>endless false runs five waves, true runs endless survival.</summary>
+        public static void StartWaves(bool endless)
         {
             StopWaves(triggerPlayerRagdollMercy: false);
-            _endless = experiment;
+            _endless = endless;
             _wave = 0;
             IsActive = true;
             SpawnNextWave();
