@@ -164,9 +164,9 @@ namespace GangBeastsAI
         // Fast pre-filter: skip the far loops entirely when no hand is currently holding any beast.
         private static bool _anyActiveHold;
 
-        public static Il2CppSLZ.Marrow.BoxGrip AttachLimbGrip(
+        public static BoxGrip AttachLimbGrip(
             Rigidbody limbRb,
-            Il2CppSLZ.Marrow.Interaction.MarrowEntity entity,
+            MarrowEntity entity,
             MarrowBody marrowBody,
             InteractableHost host,
             Collider solidCollider,
@@ -182,9 +182,7 @@ namespace GangBeastsAI
             host._marrowBody = marrowBody;
             host.ignoreBodyOnGrab = false;
 
-            Vector3 center;
-            Vector3 size;
-            ComputeColliderLocalBox(solidCollider, out center, out size);
+            ComputeColliderLocalBox(solidCollider, out Vector3 center, out Vector3 size);
 
             // The grip box is the collider box grown by 32%, with no side under 0.135. For
             // example, a 0.1-radius sphere gives 0.2 × 1.32 = 0.264 per side.
@@ -283,7 +281,7 @@ namespace GangBeastsAI
             additional[0] = solidCollider;
             grip.additionalGripColliders = additional;
 
-            Il2CppSLZ.Marrow.ForcePullGrip pull = gripGo.AddComponent<Il2CppSLZ.Marrow.ForcePullGrip>();
+            ForcePullGrip pull = gripGo.AddComponent<ForcePullGrip>();
             pull._grip = grip;
             pull.maxSpeed = float.PositiveInfinity;
 
@@ -304,7 +302,7 @@ namespace GangBeastsAI
         /// Call once after all per-case grips are on the beast so <see cref="InteractableHost.DecorateHostOnChildGrips"/>
         /// sees siblings.
         /// </summary>
-        public static void FinalizeHostGrips(List<ValueTuple<Il2CppSLZ.Marrow.InteractableHost, Transform>> hostEntries)
+        public static void FinalizeHostGrips(List<(InteractableHost, Transform)> hostEntries)
         {
             if (hostEntries == null)
                 return;

@@ -36,7 +36,7 @@ namespace GangBeastsAI
 
             // Only BigBrute and the default archetype scale force and cycle with difficulty. Tiny
             // and BossTitan keep these fixed and scale only damage and punch delay.
-            FemurEvaluatedAIProfile p = archetype switch
+            return archetype switch
             {
                 BeastArchetype.BigBrute => new FemurEvaluatedAIProfile
                 {
@@ -103,7 +103,6 @@ namespace GangBeastsAI
                     CycleModifier = 1.0f * Mathf.Lerp(0.92f, 1.15f, Mathf.Clamp01(dMul * 0.5f))
                 }
             };
-            return p;
         }
     }
 }

@@ -146,7 +146,7 @@ public static partial class GangBeastBuilder
         var sensors = new List<GangBeastLimbSensor>(22);
         var hosts = new List<InteractableHost>(22);
         var impacts = new List<ImpactProperties>(22);
-        var hostEntries = new List<ValueTuple<InteractableHost, Transform>>(16);
+        var hostEntries = new List<(InteractableHost, Transform)>(16);
 
         // First pass: a body and a collider on every part, so the joints below always find their
         // connected body.

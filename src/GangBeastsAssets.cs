@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
 
@@ -141,9 +142,7 @@ namespace GangBeastsAI
         {
             foreach (var item in OfficialColors)
             {
-                string name = item.Name;
-                Color col = item.Color;
-                if (name.IndexOf(key, System.StringComparison.OrdinalIgnoreCase) >= 0) return col;
+                if (item.Name.IndexOf(key, System.StringComparison.OrdinalIgnoreCase) >= 0) return item.Color;
             }
             return fallback;
         }
@@ -155,9 +154,9 @@ namespace GangBeastsAI
             // Cached materials are rebuilt when the managed reference is null or its native
             // pointer is zero.
             if (_sharedGoldFrameMat == null || _sharedGoldFrameMat.Pointer == System.IntPtr.Zero)
-                _sharedGoldFrameMat = GangBeastsAssets.CreateJellyMaterial(new Color(0.92f, 0.76f, 0.24f, 1f), 0.85f, 0.82f, null);
+                _sharedGoldFrameMat = CreateJellyMaterial(new Color(0.92f, 0.76f, 0.24f, 1f), 0.85f, 0.82f, null);
             if (_sharedDarkLensMat == null || _sharedDarkLensMat.Pointer == System.IntPtr.Zero)
-                _sharedDarkLensMat = GangBeastsAssets.CreateJellyMaterial(new Color(0.06f, 0.07f, 0.1f, 1f), 0.92f, 0.35f, null);
+                _sharedDarkLensMat = CreateJellyMaterial(new Color(0.06f, 0.07f, 0.1f, 1f), 0.92f, 0.35f, null);
             goldFrame = _sharedGoldFrameMat; darkLens = _sharedDarkLensMat;
         }
 
@@ -356,7 +355,7 @@ namespace GangBeastsAI
                             int frequency = br.ReadInt32();
                             int channels = br.ReadInt32();
                             int sampleCount = br.ReadInt32();
-                            var samples = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float>(sampleCount);
+                            var samples = new Il2CppStructArray<float>(sampleCount);
                             for (int k = 0; k < sampleCount; k++) samples[k] = br.ReadSingle();
                             // Samples count every channel, so a stereo clip of 800 samples is 400
                             // frames long.
@@ -515,10 +514,10 @@ namespace GangBeastsAI
             var mesh = new Mesh();
             mesh.name = "GB_" + raw.Name;
             int n = raw.VertCount;
-            var verts = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
-            var norms = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
-            var tans = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector4>(n);
-            var uvs = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector2>(n);
+            var verts = new Il2CppStructArray<Vector3>(n);
+            var norms = new Il2CppStructArray<Vector3>(n);
+            var tans = new Il2CppStructArray<Vector4>(n);
+            var uvs = new Il2CppStructArray<Vector2>(n);
             for (int i = 0; i < n; i++)
             {
                 verts[i] = raw.Pos[i];
@@ -535,10 +534,10 @@ namespace GangBeastsAI
             // vertices.
             if (includeSkin && raw.HasSkin && raw.BindPoses != null && raw.BindPoses.Length > 0)
             {
-                var bp = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Matrix4x4>(raw.BindPoses.Length);
+                var bp = new Il2CppStructArray<Matrix4x4>(raw.BindPoses.Length);
                 for (int i = 0; i < raw.BindPoses.Length; i++) bp[i] = raw.BindPoses[i];
                 mesh.bindposes = bp;
-                var bw = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<BoneWeight>(n);
+                var bw = new Il2CppStructArray<BoneWeight>(n);
                 for (int i = 0; i < n; i++) bw[i] = raw.Weights[i];
                 mesh.boneWeights = bw;
             }
@@ -549,7 +548,7 @@ namespace GangBeastsAI
             for (int s = 0; s < raw.SubMeshes.Count; s++)
             {
                 int[] tris = raw.SubMeshes[s];
-                var arr = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(tris.Length);
+                var arr = new Il2CppStructArray<int>(tris.Length);
                 for (int i = 0; i < tris.Length; i++) arr[i] = tris[i];
                 mesh.SetTriangles(arr, s, false);
             }
@@ -557,11 +556,11 @@ namespace GangBeastsAI
             if (includeShapes && raw.BlendShapes.Count > 0)
             {
                 // Tangent deltas are always zero, so one zero array is shared by every frame.
-                var zeroTangentDeltas = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+                var zeroTangentDeltas = new Il2CppStructArray<Vector3>(n);
                 foreach (var bs in raw.BlendShapes)
                 {
-                    var dv = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
-                    var dn = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(n);
+                    var dv = new Il2CppStructArray<Vector3>(n);
+                    var dn = new Il2CppStructArray<Vector3>(n);
                     for (int i = 0; i < n; i++)
                     {
                         dv[i] = bs.DV[i];
@@ -593,7 +592,7 @@ namespace GangBeastsAI
         {
             var mesh = new Mesh();
             mesh.name = "GB_KOStar";
-            var vs = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(12);
+            var vs = new Il2CppStructArray<Vector3>(12);
             vs[0] = new Vector3(0f, 0.016f, 0f);
             vs[1] = new Vector3(0f, -0.016f, 0f);
             for (int i = 0; i < 10; i++)
@@ -604,7 +603,7 @@ namespace GangBeastsAI
                 float r = (i % 2 == 0) ? 0.055f : 0.024f;
                 vs[2 + i] = new Vector3(Mathf.Cos(ang) * r, 0f, Mathf.Sin(ang) * r);
             }
-            var tris = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(60);
+            var tris = new Il2CppStructArray<int>(60);
             int k = 0;
             for (int i = 0; i < 10; i++)
             {
